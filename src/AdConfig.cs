@@ -1,0 +1,43 @@
+using System.Runtime.InteropServices.WindowsRuntime;
+using Windows.Devices.Enumeration;
+using Windows.Foundation;
+using Windows.Foundation.Collections;
+using Windows.UI.Xaml;
+using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Controls.Primitives;
+using Windows.UI.Xaml.Data;
+using Windows.UI.Xaml.Input;
+using Windows.UI.Xaml.Media;
+using Windows.UI.Xaml.Navigation;
+
+namespace DraleRel
+{
+    internal sealed partial class AdConfig: IAdConfigClass
+    {
+        string[] _extra = null;
+       
+        public string[] Extra
+        {
+            get { return _extra; }
+        }
+
+        public AdConfig Clone()
+        {
+            AdConfig adConfig = new AdConfig();
+            adConfig.Incentivized = this.Incentivized;
+            adConfig.Orientation = this.Orientation;
+            adConfig.SoundEnabled = this.SoundEnabled;
+            adConfig.IncentivizedDialogTitle = this.IncentivizedDialogTitle;
+            adConfig.IncentivizedDialogBody = this.IncentivizedDialogBody;
+            adConfig.IncentivizedDialogCloseButton = this.IncentivizedDialogCloseButton;
+            adConfig.IncentivizedDialogContinueButton = this.IncentivizedDialogContinueButton;
+            adConfig.UserId = this.UserId;
+            adConfig.Placement = this.Placement;
+            adConfig.BackButtonImmediatelyEnabled = this.BackButtonImmediatelyEnabled;
+            for (int i = 0; i < 8; i++) {
+                adConfig.Extra[i] = this.Extra[i];
+            }
+            return adConfig;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace DraleRel
+{
+    //
+    // Summary:
+    //     Possible configuration settings
+    internal enum ConfigConnectionType
+    {
+        WIFI,
+        OTHER,
+    }
+
+}
