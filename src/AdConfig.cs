@@ -1,20 +1,34 @@
 using System.Runtime.InteropServices.WindowsRuntime;
-using Windows.Devices.Enumeration;
 using Windows.Foundation;
 using Windows.Foundation.Collections;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Controls.Primitives;
-using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Input;
 using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Navigation;
 
 namespace DraleRel
 {
-    internal sealed partial class AdConfig: IAdConfigClass
+    public sealed partial class AdConfig: IAdConfigClass
     {
         string[] _extra = null;
+
+        public AdConfig()
+        {
+            _extra = new string[8];
+        }
+
+        public bool Incentivized { get; set; }
+        public DisplayOrientations Orientation { get; set; } = DisplayOrientations.AutoRotate;
+        public bool SoundEnabled { get; set; } = true;
+        public string IncentivizedDialogTitle { get; set; } = "Close this ad?";
+        public string IncentivizedDialogBody { get; set; } = "The reward is given only for the whole video. Close it anyway?";
+        public string IncentivizedDialogCloseButton { get; set; } = "Close";
+        public string IncentivizedDialogContinueButton { get; set; } = "Continue";
+        public string UserId { get; set; }
+        public string Placement { get; set; }
+        public bool BackButtonImmediatelyEnabled { get; set; }
        
         public string[] Extra
         {

@@ -3,7 +3,6 @@ using Windows.Foundation;
 using Windows.Foundation.Collections;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Media;
 
 namespace DraleRel
@@ -18,7 +17,7 @@ namespace DraleRel
     [Windows.Foundation.Metadata.MarshalingBehaviorAttribute(Windows.Foundation.Metadata.MarshalingType.Agile)]
     public sealed class AdFactory : IAdFactoryClass, Windows.Foundation.IStringable
     {
-        public extern AdFactory();
+        public AdFactory() { }
         //
         // Summary:
         //     Creates a Zenteza Ads SDK with the given Zenteza app id and default Zenteza ad configurations.
@@ -30,7 +29,10 @@ namespace DraleRel
         // Returns:
         //     The ZentezaAd instance.
         [Windows.Foundation.Metadata.OverloadAttribute("GetInstance1")]
-        public static extern global::DraleRel.ZentezaAd GetInstance([In] string appID);
+        public static global::DraleRel.ZentezaAd GetInstance([In] string appID)
+        {
+            return AdFactory2.GetInstance(appID);
+        }
         //
         // Summary:
         //     Creates a Zenteza Ads SDK with the given Zenteza app id and the specified DraleRelConfig
@@ -46,8 +48,14 @@ namespace DraleRel
         // Returns:
         //     The ZentezaAd instance.
         [Windows.Foundation.Metadata.OverloadAttribute("GetInstance2")]
-        public static extern global::DraleRel.ZentezaAd GetInstance([In] string appID, [In] global::DraleRel.DraleRelConfig config);
+        public static global::DraleRel.ZentezaAd GetInstance([In] string appID, [In] global::DraleRel.DraleRelConfig config)
+        {
+            return AdFactory2.GetInstance(appID, config);
+        }
 
-        extern string Windows.Foundation.IStringable.ToString();
+        string Windows.Foundation.IStringable.ToString()
+        {
+            return base.ToString();
+        }
     };
 }

@@ -17,13 +17,13 @@ namespace DraleRel
 
         private static String[] validPluginNames = {};
 
-        static AdInstance instance = null;
+        static ZentezaAd instance = null;
 
-        public static AdInstance GetInstance([In] string appID)
+        public static ZentezaAd GetInstance([In] string appID)
         {
-            return GetInstance(appID, new GetInstanceConfig());
+            return GetInstance(appID, new DraleRelConfig());
         }
-        public static AdInstance GetInstance([In] string appID, [In] GetInstanceConfig config)
+        public static ZentezaAd GetInstance([In] string appID, [In] DraleRelConfig config)
         {
             try
             {
@@ -34,7 +34,7 @@ namespace DraleRel
                 throw new NotSupportedException("DraleRel does not support environments that does not provide XAML framework");
             }
 
-            GetInstanceConfig c = config == null ? new GetInstanceConfig() : config;
+            DraleRelConfig c = config == null ? new DraleRelConfig() : config;
              
             Uri endPointURI = c.ApiEndpoint == null || string.IsNullOrEmpty(c.ApiEndpoint.Scheme) || string.IsNullOrEmpty(c.ApiEndpoint.Host) ? 
                 new Uri("http://api.adnetwork.example/api/v3") : 
@@ -53,7 +53,7 @@ namespace DraleRel
                 {
                     InstanceManager.Environemnt["DraleRel"].PluginName = string.Format("{0}/{1}", c.PluginName, c.PluginVersion);
                 }
-                instance = new AdInstance("DraleRel", c.Age, c.Gender);
+                instance = new ZentezaAd("DraleRel", c.Age, c.Gender);
             }
             else if (!appIdValue.Equals(InstanceManager.Environemnt["DraleRel"].DeviceId.PublisherId) || !endpoint.Equals(InstanceManager.Environemnt["DraleRel"].EndPoint))
             {

@@ -21,7 +21,7 @@ using DraleRel.utils;
 
 namespace DraleRel
 {
-    internal sealed class AdInstance : IZentezaAdClass
+    public sealed partial class ZentezaAd : IZentezaAdClass
     {
         UIElement prevView;
         private Dictionary<string, adSessionInfo> SessionToAd = new Dictionary<string, adSessionInfo>();
@@ -48,10 +48,10 @@ namespace DraleRel
         {TPATEventArgs.TPATname.play_percentage, "play_percentage" }
         };
         // fired when state adPlayable changed
-        public event EventHandler<AdPlayableEventArgs2> OnAdPlayableChanged;
-        public event EventHandler<AdEventArgs2> OnAdStart;
-        public event EventHandler<AdEndEventArgs2> OnAdEnd;
-        public event EventHandler<AdViewEventArgs2> OnVideoView;
+        public event EventHandler<AdPlayableEventArgs> OnAdPlayableChanged;
+        public event EventHandler<AdEventArgs> OnAdStart;
+        public event EventHandler<AdEndEventArgs> OnAdEnd;
+        public event EventHandler<AdViewEventArgs> OnVideoView;
         private EventRegistrationTokenTable<EventHandler<object>> _changed = new EventRegistrationTokenTable<EventHandler<object>>();
         private DateTime nextPlayTime = DateTime.MinValue;
 
@@ -64,7 +64,7 @@ namespace DraleRel
             {
                 lock (objectLock)
                 {                    
-                    return InstanceManager.Environemnt[ns].Diagnostic.AddEventHandler(value);
+                    InstanceManager.Environemnt[ns].Diagnostic.AddEventHandler(value);
                 }
             }
             remove
@@ -108,15 +108,15 @@ namespace DraleRel
         string nsReportAd;
         string nsSessionStart;
         string nsSessionEnd;
-        internal AdInstance(string ns, int age, Gender2 gender) : this(ns)
+        internal ZentezaAd(string ns, int age, Gender gender) : this(ns)
         {
             this.age = age;
             this.gender = gender;
         }
 
         object playLock = new object();
-        internal AdInstance(string ns) {
-            Log = InstanceManager.Environemnt[ns].GetLogger<AdInstance>();
+        internal ZentezaAd(string ns) {
+            Log = InstanceManager.Environemnt[ns].GetLogger<ZentezaAd>();
             this.ns = ns;
             nsNewRequest = ns + "_sdk_new";
             nsConfig = ns + "_sdk_config";
@@ -252,8 +252,8 @@ namespace DraleRel
                 {
                     config = new AdConfig();
                 }
-                var curOrienation = DisplayOrientations.None;
-                var origOrienation = DisplayOrientations.None;
+                var curOrienation = Windows.Graphics.Display.DisplayOrientations.None;
+                var origOrienation = Windows.Graphics.Display.DisplayOrientations.None;
                 IAdPlayer player = null;
 
                 Func<IAdPlayer> getPlayer = ()=>
@@ -415,8 +415,8 @@ namespace DraleRel
 
                     if (sharedConfig.EnableStreaming && sharedConfig.StreamingBufferWait.TotalMilliseconds > 0 &&
                         sharedConfig.StreamingReplyWait.TotalMilliseconds > 0 &&
-                        (InstanceManager.Environemnt[ns].DeviceInfo.ConnectionType == ConnectionType.WIFI ||
-                            sharedConfig.StreamingConnection == ConfigConnectionType.CELLULAR)
+                        (InstanceManager.Environemnt[ns].DeviceInfo.ConnectionType == ConfigConnectionType.WIFI ||
+                            sharedConfig.StreamingConnection == ConfigConnectionType.OTHER)
                         )
                     {
                         var req = InstanceManager.Environemnt[ns].NetworkRequest;
@@ -604,14 +604,14 @@ namespace DraleRel
         }
         
         int age;
-        Gender2 gender = Gender2.Unknown;
+        Gender gender = Gender.Unknown;
         #endregion
 
         bool isPlaying = false;
 
         async void OnStateChanged(object sender, AdPlayerStateEventArgs e)
         {
-            if (e.State == AdPlayerStateEventArgs.AdPlayerState.LoadingVideo || e.State == AdPlayerStateEventArgs.AdPlayerState.VideoLoadComplete || e.State == AdPlayerStateEventArgs.AdPlayerState.NoAdState)
+            if (e.State == AdPlayerStateEventArgs.AdPlayerState.LoadingVideo || e.State == AdPlayerStateEventArgs.AdPlayerState.VideoLoadComplete || e.State == AdPlayerStateEventArgs.AdPlayerState.Idle)
             {
 
             }
@@ -661,7 +661,7 @@ namespace DraleRel
                                         Log.Trace($"Raising event OnAdStart(Id: {adid})");                                            
                                         Task.Run(() =>
                                         {
-                                            OnAdStart(this, new AdEventArgs2(adid));
+                                            OnAdStart(this, new AdEventArgs(adid));
                                         });
                                         this.AdPlayable = false;
                                     }
@@ -721,7 +721,7 @@ namespace DraleRel
                                         
                                         Task.Run(() =>
                                         {
-                                            OnVideoView(this, new AdViewEventArgs2(isCompletedView, watched, session.AdDuration, adid));
+                                            OnVideoView(this, new AdViewEventArgs(isCompletedView, watched, session.AdDuration, adid));
                                         });
                                         
                                     }
@@ -733,7 +733,7 @@ namespace DraleRel
 
                                         Task.Run(() =>
                                         {                                                
-                                            OnAdEnd(this, new AdEndEventArgs2(adid, ctaClicked));
+                                            OnAdEnd(this, new AdEndEventArgs(adid, ctaClicked));
                                         });
                                     }
                                     break;
@@ -844,7 +844,7 @@ namespace DraleRel
                     req.Data.Add("demo[age]", age.ToString());
                 }
 
-                if (gender != Gender2.Unknown)
+                if (gender != Gender.Unknown)
                 {
                     req.Data.Add("demo[gender]", gender.ToString().ToLower());
                 }
@@ -1013,7 +1013,7 @@ namespace DraleRel
             
             var newconfig = new SharedConfig();
             
-            newconfig.StreamingConnection = r.GetNamedString("connection") == "wifi" ? ConfigConnectionType.WIFI : ConfigConnectionType.CELLULAR;
+            newconfig.StreamingConnection = r.GetNamedString("connection") == "wifi" ? ConfigConnectionType.WIFI : ConfigConnectionType.OTHER;
             newconfig.StreamingReplyWait = TimeSpan.FromMilliseconds(r.GetNamedValue<double>("threshold"));
             newconfig.StreamingBufferWait = TimeSpan.FromMilliseconds(r.GetNamedValue<double>("bufferStreamingWait"));
             newconfig.ConfigUpdateDelay = TimeSpan.FromSeconds(r.GetNamedValue<double>("updateDelay"));
@@ -1153,7 +1153,7 @@ namespace DraleRel
                     {
                         try
                         {
-                            OnAdPlayableChanged(this, new AdPlayableEventArgs2(adPlayable));
+                            OnAdPlayableChanged(this, new AdPlayableEventArgs(adPlayable));
                         }
                         catch (Exception e)
                         {

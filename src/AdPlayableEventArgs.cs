@@ -4,7 +4,6 @@ using Windows.Foundation;
 using Windows.Foundation.Collections;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Media;
 
 namespace DraleRel
@@ -26,8 +25,16 @@ namespace DraleRel
         //   adPlayable:
         //     A Boolean value indicating the state of the local ad (cached ad) availability.
         //     True if the ad is available, false otherwise.
-        public extern AdPlayableEventArgs([In] bool adPlayable);
+        public AdPlayableEventArgs([In] bool adPlayable)
+        {
+            this.AdPlayable = adPlayable;
+        }
 
-        extern string Windows.Foundation.IStringable.ToString();
+        public bool AdPlayable { get; }
+
+        string Windows.Foundation.IStringable.ToString()
+        {
+            return base.ToString();
+        }
     };
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,6 +18,7 @@ using Windows.UI.Xaml.Media.Imaging;
 using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Media.Animation;
 using Windows.Graphics.Display;
+using Windows.UI.Popups;
 
 namespace DraleRel
 {
@@ -54,7 +56,7 @@ namespace DraleRel
 
         Dictionary<FrameworkElement, bool> buttonTapEnabled = new Dictionary<FrameworkElement, bool>();
 
-        private OrientationMode orientation;
+        private DisplayOrientations orientation;
         InMemoryZipHelper postBundle;
         bool PostBundleLoaded = false;
         private bool Disposed = false;
@@ -314,20 +316,20 @@ namespace DraleRel
         /// <summary>
         /// orienation for the display
         /// </summary>
-        public OrientationMode DisplayOrienation {
+        public DisplayOrientations DisplayOrienation {
             get { return orientation;  }
             set {
                 orientation = value;
                 switch (orientation)
                 {
-                    case OrientationMode.Portrait:
-                        DisplayInformation.AutoRotationPreferences = DisplayOrientations.Portrait;
+                    case DisplayOrientations.Portrait:
+                        DisplayInformation.AutoRotationPreferences = Windows.Graphics.Display.DisplayOrientations.Portrait;
                         break;
-                    case OrientationMode.Landscape:
-                        DisplayInformation.AutoRotationPreferences = DisplayOrientations.Landscape;
+                    case DisplayOrientations.Landscape:
+                        DisplayInformation.AutoRotationPreferences = Windows.Graphics.Display.DisplayOrientations.Landscape;
                         break;
-                    case OrientationMode.AutoRotate:
-                        DisplayInformation.AutoRotationPreferences = DisplayOrientations.None;
+                    case DisplayOrientations.AutoRotate:
+                        DisplayInformation.AutoRotationPreferences = Windows.Graphics.Display.DisplayOrientations.None;
                         break;
                     default:
                         break;
@@ -491,6 +493,7 @@ namespace DraleRel
             // Construct the page which will be used by others to integrate AdPlayer into other applications
             Page = new Page();
            
+            loadImages();
             constructPage();
             Page.Content = rootGrid;
 
@@ -1244,6 +1247,78 @@ namespace DraleRel
             {
                 await MiscUtils.ExecuteInUIThreadAsync(async () => { await Windows.System.Launcher.LaunchUriAsync(new Uri("https://www.adnetwork.example/privacy/")); });
             });
+        }
+
+        private void loadImages()
+        {
+            im_close = loadImage(Resources.vg_close);
+            im_cta = loadImage(Resources.vg_cta);
+            im_mute_off = loadImage(Resources.vg_mute_off);
+            im_mute_on = loadImage(Resources.vg_mute_on);
+            im_privacy = loadImage(Resources.vg_privacy);
+        }
+
+        private static BitmapImage loadImage(string png)
+        {
+            var image = new BitmapImage();
+            image.SetSource(new MemoryStream(Convert.FromBase64String(png)).AsRandomAccessStream());
+            return image;
+        }
+
+        private void initMediaElement()
+        {
+            if (media != null)
+            {
+                media.MediaOpened -= Media_MediaOpened;
+                media.MediaEnded -= Media_MediaEnded;
+                media.MediaFailed -= Media_MediaFailed;
+                media.CurrentStateChanged -= Media_CurrentStateChanged;
+                media.Stop();
+                rootGrid.Children.Remove(media);
+            }
+            media = new MediaElement { Name = "media", IsMuted = muted };
+            media.MediaOpened += Media_MediaOpened;
+            media.MediaEnded += Media_MediaEnded;
+            media.MediaFailed += Media_MediaFailed;
+            media.CurrentStateChanged += Media_CurrentStateChanged;
+            // first in the grid, so that the buttons stay over the video
+            rootGrid.Children.Insert(0, media);
+        }
+
+        /// <summary>
+        /// Close confirmation: an incentivized ad asks first and goes on playing on Continue
+        /// </summary>
+        private async Task tryStopPlayback()
+        {
+            if (State != AdPlayerStateEventArgs.AdPlayerState.PlayingVideo)
+                return;
+            if (Incentivized)
+            {
+                media.Pause();
+                var dialog = new MessageDialog(IncentivizedDialogBody, IncentivizedDialogTitle);
+                dialog.Commands.Add(new UICommand(IncentivizedDialogCloseButton));
+                dialog.Commands.Add(new UICommand(IncentivizedDialogContinueButton));
+                if ((await dialog.ShowAsync()).Label != IncentivizedDialogCloseButton)
+                {
+                    media.Play();
+                    return;
+                }
+            }
+            TPAT(TPATEventArgs.TPATname.video_close);
+            ButtonClicked(AdClickedEventArgs.ButtonAction.Close);
+            stopPlayback();
+        }
+
+        public void Dispose()
+        {
+            if (Disposed)
+                return;
+            updatePositionTimer.Stop();
+            media.Stop();
+            netManager.RequestComplete -= NetManager_RequestComplete;
+            InstanceManager.Environemnt[ns].Resuming -= AdPlayer_Resuming;
+            Windows.Phone.UI.Input.HardwareButtons.BackPressed -= HardwareButtons_BackPressed;
+            Disposed = true;
         }
     }
 }

@@ -4,7 +4,6 @@ using Windows.Foundation;
 using Windows.Foundation.Collections;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Media;
 
 namespace DraleRel
@@ -34,8 +33,22 @@ namespace DraleRel
         //
         //   id:
         //     The id of the ZentezaAd who received the broadcast.
-        public extern AdViewEventArgs([In] bool isCompletedView, [In] global::Windows.Foundation.TimeSpan watchedMillis, [In] global::Windows.Foundation.TimeSpan videoDurationMillis, [In] string id);
+        public AdViewEventArgs([In] bool isCompletedView, [In] TimeSpan watchedMillis, [In] TimeSpan videoDurationMillis, [In] string id)
+        {
+            IsCompletedView = isCompletedView;
+            WatchedDuration = watchedMillis;
+            VideoDuration = videoDurationMillis;
+            Id = id;
+        }
 
-        extern string Windows.Foundation.IStringable.ToString();
+        public bool IsCompletedView { get; }
+        public TimeSpan WatchedDuration { get; }
+        public TimeSpan VideoDuration { get; }
+        public string Id { get; }
+
+        string Windows.Foundation.IStringable.ToString()
+        {
+            return base.ToString();
+        }
     };
 }

@@ -313,7 +313,7 @@ namespace DraleRel {
                 if(table.ContainsKey(key)) {
                     return DeepCopy((T)table[key].Object);
                 }
-                return null;
+                return default(T);
             }
             finally {
                 tableLock.ExitReadLock();

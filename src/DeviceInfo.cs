@@ -12,7 +12,6 @@ using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
 using DraleRel.utils;
 using Windows.Graphics.Display;
-using Windows.Globalization;
 
 namespace DraleRel
 {

@@ -1,8 +1,8 @@
+using System;
 using Windows.Foundation;
 using Windows.Foundation.Collections;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Media;
 
 namespace DraleRel
@@ -19,8 +19,21 @@ namespace DraleRel
         //
         // Summary:
         //     Constructs a new DraleRelConfig instance with default configurations.
-        public extern DraleRelConfig();
+        public DraleRelConfig()
+        {
+            Gender = Gender.Unknown;
+        }
 
-        extern string Windows.Foundation.IStringable.ToString();
+        public Uri ApiEndpoint { get; set; }
+        public bool CleanStart { get; set; }
+        public string PluginName { get; set; }
+        public string PluginVersion { get; set; }
+        public int Age { get; set; }
+        public Gender Gender { get; set; }
+
+        string Windows.Foundation.IStringable.ToString()
+        {
+            return base.ToString();
+        }
     }
 }

@@ -3,12 +3,11 @@ using Windows.ApplicationModel;
 using Windows.Foundation.Collections;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Media;
 
 namespace DraleRel
 {
-    internal  interface IAdPlayer
+    internal  interface IAdPlayer : IDisposable
     {
         event EventHandler<AdClickedEventArgs> OnCTAClicked;
         event EventHandler<AdPlayerStateEventArgs> OnStateChanged;
@@ -82,7 +81,7 @@ namespace DraleRel
             set;
         }
 
-        OrientationMode DisplayOrienation
+        DisplayOrientations DisplayOrienation
         {
             get;
             set;

@@ -3,14 +3,11 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Foundation.Collections;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Media;
 using System.Threading.Tasks;
 using DraleRel;
 using Windows.ApplicationModel;
 using Windows.UI.Popups;
-using Windows.Web.Http;
-using Windows.Web.Http.Filters;
 
 namespace DraleRel
 {

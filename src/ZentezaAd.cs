@@ -2,9 +2,7 @@ using Windows.Foundation;
 using Windows.Foundation.Collections;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Media;
-using Windows.Web.Http;
 using Windows.ApplicationModel;
 using DraleRel;
 
@@ -13,8 +11,11 @@ namespace DraleRel
     [Windows.Foundation.Metadata.VersionAttribute(17235968)]
     [Windows.Foundation.Metadata.ThreadingAttribute(Windows.Foundation.Metadata.ThreadingModel.Both)]
     [Windows.Foundation.Metadata.MarshalingBehaviorAttribute(Windows.Foundation.Metadata.MarshalingType.Agile)]
-    public sealed class ZentezaAd : IZentezaAdClass, Windows.Foundation.IStringable
+    public sealed partial class ZentezaAd : IZentezaAdClass, Windows.Foundation.IStringable
     {
-        extern string Windows.Foundation.IStringable.ToString();
+        string Windows.Foundation.IStringable.ToString()
+        {
+            return base.ToString();
+        }
     }
 }

@@ -1,0 +1,19 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DraleRel.Tests
+{
+    static class Setup
+    {
+        // Every run starts on a fresh local folder, before anything reads it
+        [ModuleInitializer]
+        internal static void FreshLocalFolder()
+        {
+            Environment.SetEnvironmentVariable("STANDIN_LOCAL_FOLDER", Path.Combine(Path.GetTempPath(), "draleRel-tests-" + Guid.NewGuid().ToString("N")));
+        }
+    }
+}
