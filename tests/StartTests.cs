@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using Windows;
+using Xunit;
+
+namespace DraleRel.Tests
+{
+    // J1 start, J2 ad availability, J7 diagnostics
+    [Collection("app")]
+    public class StartTests
+    {
+        readonly App app;
+
+        public StartTests(App app)
+        {
+            this.app = app;
+        }
+
+        [Fact]
+        public async Task StartSendsNewAndAppliesTheConfigThatIsFetchedAgain()
+        {
+            await App.Until(() => app.Requests("/config").Count >= 2);
+            var first = Assert.Single(app.Requests("/new"));
+            Assert.Contains("app_id=test-app", first.Query);
+            Assert.Equal("test-app", App.Body(app.Requests("/config")[0]).GetProperty("pubAppId").GetString());
+            Assert.Equal(TimeSpan.FromSeconds(3), app.Env.Config.ConfigUpdateDelay);
+        }
+
+        [Fact]
+        public void GetInstanceKeepsOneInstancePerProcess()
+        {
+            Assert.Same(app.Ad, AdFactory.GetInstance("test-app", App.Config(app.Server.ApiEndpoint)));
+            Assert.Throws<InvalidOperationException>(() => AdFactory.GetInstance("other-app", App.Config(app.Server.ApiEndpoint)));
+            Assert.Throws<InvalidOperationException>(() => AdFactory.GetInstance("test-app", App.Config("http://127.0.0.1:1/api/v3")));
+        }
+
+        // A fresh load of the component and the stand-in, where no app runs
+        sealed class NoApp : AssemblyLoadContext
+        {
+            protected override Assembly Load(AssemblyName name)
+            {
+                return name.Name == "Windows" || name.Name == "DraleRel" ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+            }
+        }
+
+        [Fact]
+        public void GetInstanceWithoutAnAppIsNotSupported()
+        {
+            var factory = new NoApp().LoadFromAssemblyName(new AssemblyName("DraleRel")).GetType("DraleRel.AdFactory");
+            var e = Assert.Throws<TargetInvocationException>(() => factory.GetMethod("GetInstance", new[] { typeof(string) }).Invoke(null, new object[] { "test-app" }));
+            Assert.IsType<NotSupportedException>(e.InnerException);
+        }
+
+        [Fact]
+        public async Task AdPartsAreFetchedKeptWithTheirMd5AndAnnounced()
+        {
+            await App.Until(() => app.Ad.AdPlayable);
+            Assert.NotEmpty(app.Requests("/requestAd"));
+            Assert.NotEmpty(app.Requests("/ads/endcard.zip"));
+            var video = await new HttpClient().GetByteArrayAsync(app.Server.ApiEndpoint.Replace("/api/v3", "/ads/video.mp4"));
+            var bundles = (await app.Env.GetDbSafeAsync()).Table<AdManager.AdBundle>().LoadAll();
+            Assert.Contains(bundles, b => b.Status == AdManager.AdBundleState.READY
+                && b.PartsMD5["url"] == Convert.ToHexString(MD5.HashData(video)).ToLowerInvariant()
+                && b.PartsReady.Count == 2);
+        }
+
+        [Fact]
+        public async Task SleepAndExpiredAnswersPostponeTheNextRequest()
+        {
+            app.Server.Sleep = 2;
+            int mark = app.Mark();
+            await app.Skip();
+            await App.Until(() => app.Requests("/requestAd", mark).Count == 1);
+            var slept = DateTime.Now;
+            app.Server.Sleep = 0;
+            app.Server.Expired = true;
+            Assert.Null(await app.Ad.PlayAdAsync(new AdConfig()));
+
+            await App.Until(() => app.Requests("/requestAd", mark).Count == 2);
+            Assert.True(DateTime.Now - slept > TimeSpan.FromSeconds(1.8));
+            await App.Until(() => app.Requests("/requestAd", mark).Count == 3);
+            Assert.False(app.Ad.AdPlayable);
+            app.Server.Expired = false;
+            await App.Until(() => app.Ad.AdPlayable);
+        }
+
+        [Fact]
+        public async Task DiagnosticGetsEachLogLine()
+        {
+            var lines = new ConcurrentQueue<DiagnosticLogEventSource>();
+            EventHandler<DiagnosticLogEventSource> handler = (s, e) => lines.Enqueue(e);
+            app.Ad.Diagnostic += handler;
+            await Host.Resume();
+            await App.Until(() => lines.Any(l => l.Message == "=> " + app.Server.ApiEndpoint + "/config"));
+            app.Ad.Diagnostic -= handler;
+            Assert.Contains(lines, l => l.Level == LogLevel.Trace && l.Type == typeof(ZentezaAd) && l.Message == "Resuming sdk ...");
+            int count = lines.Count;
+            await Task.Delay(3500);
+            Assert.Equal(count, lines.Count);
+        }
+    }
+}
