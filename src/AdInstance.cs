@@ -895,7 +895,7 @@ namespace DraleRel
                     }
                     sessions.Save(session);
                 };
-                await db.BulkWriteAsync(updateSession);
+                db.BulkWrite(updateSession);
             }
             else
             {

@@ -1029,11 +1029,7 @@ namespace DraleRel
         {
             Log.Trace("button click handled: " + ev.ToString());
             Boolean forceClosing = false;
-            if (ev == AdClickedEventArgs.ButtonAction.Back)
-            {
-                forceClosing = true;
-            }
-            else if (ev == AdClickedEventArgs.ButtonAction.CTA || ev == AdClickedEventArgs.ButtonAction.Download)
+            if (ev == AdClickedEventArgs.ButtonAction.CTA || ev == AdClickedEventArgs.ButtonAction.Download)
             {
                 var openUri = ctaURLResolved == null ? ctaURL : ctaURLResolved;
                 Boolean forceClose = openUri == ctaURL;
@@ -1079,7 +1075,7 @@ namespace DraleRel
 
             if (OnCTAClicked != null)
             {
-                Task.Run(() => OnCTAClicked(this, new AdClickedEventArgs(ev)));
+                OnCTAClicked(this, new AdClickedEventArgs(ev));
             }
 
             if (forceClosing)

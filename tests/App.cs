@@ -91,11 +91,13 @@ namespace DraleRel.Tests
             return (T)Host.Find(name);
         }
 
-        // Plays an ad when one is ready; the id comes back when the video plays
+        // Plays an ad when one is ready and the reports of earlier plays are out; the id comes back when the video plays
         public async Task<Play> Start(AdConfig config = null)
         {
-            await Until(() => Ad.AdPlayable);
-            var play = new Play(Ad);
+            var db = await Env.GetDbSafeAsync();
+            await Until(() => Ad.AdPlayable && db.Table<AdSession>().Count() == 0
+                && Env.NetworkManager.FindActiveRequestsByCidsAsync("DraleRel_sdk_report_ad").Result.Count == 0);
+            var play = new Play(Ad) { Mark = Mark() };
             play.Id = await Ad.PlayAdAsync(config ?? new AdConfig());
             Assert.NotNull(play.Id);
             return play;
@@ -108,13 +110,14 @@ namespace DraleRel.Tests
         }
 
         // Closes the ad with the close button as soon as it shows, then the end card
-        public async Task Skip()
+        public async Task<Play> Skip()
         {
             var play = await Start();
             await Until(() => Find<Image>("vg_close").IsTapEnabled);
             await Host.Tap(Find<Image>("vg_close"));
             await Host.Notify(await EndCard(), "close");
             await play.End;
+            return play;
         }
 
         public void Dispose()
@@ -123,27 +126,39 @@ namespace DraleRel.Tests
         }
     }
 
-    // The events of one play
+    // The events of one play; it ends with OnAdEnd and OnVideoView
     public sealed class Play
     {
         readonly TaskCompletionSource<AdEndEventArgs> end = new TaskCompletionSource<AdEndEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         public readonly ConcurrentQueue<object> Events = new ConcurrentQueue<object>();
         public string Id;
+        public int Mark;
 
         public Play(ZentezaAd ad)
         {
-            EventHandler<AdEventArgs> start = null;
+            EventHandler<AdEventArgs> start = (s, e) => Events.Enqueue(e);
             EventHandler<AdViewEventArgs> view = null;
             EventHandler<AdEndEventArgs> ended = null;
-            start = (s, e) => Events.Enqueue(e);
-            view = (s, e) => Events.Enqueue(e);
+            Action done = () =>
+            {
+                var last = Events.OfType<AdEndEventArgs>().FirstOrDefault();
+                if (last != null && Events.OfType<AdViewEventArgs>().Any())
+                {
+                    ad.OnAdStart -= start;
+                    ad.OnVideoView -= view;
+                    ad.OnAdEnd -= ended;
+                    end.TrySetResult(last);
+                }
+            };
+            view = (s, e) =>
+            {
+                Events.Enqueue(e);
+                done();
+            };
             ended = (s, e) =>
             {
-                ad.OnAdStart -= start;
-                ad.OnVideoView -= view;
-                ad.OnAdEnd -= ended;
                 Events.Enqueue(e);
-                end.TrySetResult(e);
+                done();
             };
             ad.OnAdStart += start;
             ad.OnVideoView += view;

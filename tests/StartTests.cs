@@ -75,8 +75,7 @@ namespace DraleRel.Tests
         public async Task SleepAndExpiredAnswersPostponeTheNextRequest()
         {
             app.Server.Sleep = 2;
-            int mark = app.Mark();
-            await app.Skip();
+            int mark = (await app.Skip()).Mark;
             await App.Until(() => app.Requests("/requestAd", mark).Count == 1);
             var slept = DateTime.Now;
             app.Server.Sleep = 0;
