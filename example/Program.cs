@@ -39,15 +39,16 @@ namespace Example
             config.Extra[0] = "level 3";
             Console.WriteLine("PlayAdAsync " + await ad.PlayAdAsync(config));
 
-            // the viewer closes the end card
-            WebView endCard = null;
-            while (endCard == null)
+            // the viewer closes the end card, where the ad has one
+            while (!ended.Task.IsCompleted)
             {
+                if (Host.Find("webView") is WebView endCard && endCard.Visibility == Visibility.Visible)
+                {
+                    await Host.Notify(endCard, "close");
+                    break;
+                }
                 await Task.Delay(200);
-                endCard = Host.Find("webView") as WebView;
-                endCard = endCard != null && endCard.Visibility == Visibility.Visible ? endCard : null;
             }
-            await Host.Notify(endCard, "close");
             await ended.Task;
             // time for the report to go out
             await Task.Delay(2000);
