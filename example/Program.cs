@@ -16,7 +16,11 @@ namespace Example
             Host.Start();
             var playable = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             var ended = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var ad = AdFactory.GetInstance("example-app", new DraleRelConfig { ApiEndpoint = new Uri(args.Length > 0 ? args[0] : "http://127.0.0.1:5080/api/v3") });
+            var ad = AdFactory.GetInstance("example-app", new DraleRelConfig
+            {
+                ApiEndpoint = new Uri(args.Length > 0 ? args[0] : "http://127.0.0.1:5080/api/v3"),
+                CleanStart = Array.IndexOf(args, "--clean-start") > 0
+            });
             ad.Diagnostic += (s, e) => Console.WriteLine($"[{e.Level}] {e.Type.Name}: {e.Message}{(e.Exception == null ? "" : " " + e.Exception.Message)}");
             ad.OnAdPlayableChanged += (s, e) =>
             {

@@ -628,7 +628,7 @@ namespace DraleRel
         private void RecoverSentRequests()
         {
             // All SENT requests considered failed and rescheduled
-            foreach (var req in table.IndexQuery<NetworkRequestState, DateTime>("StateWhen").LessThan(NetworkRequestState.SENT, DateTime.Now, true).GreaterThan(NetworkRequestState.NEW, DateTime.Now, true).ToList())
+            foreach (var req in table.IndexQuery<NetworkRequestState, DateTime>("StateWhen").LessThan(NetworkRequestState.SENT, DateTime.Now, true).GreaterThan(NetworkRequestState.NEW, DateTime.MinValue, true).ToList())
             {
                 req.State = NetworkRequestState.NEW;
                 table.Save(req);

@@ -35,6 +35,7 @@ namespace AdServer
         public int StreamingDelay { get; set; }
         public bool OptIn { get; set; } = true;
         public int UpdateDelay { get; set; } = 3600;
+        public bool HoldReports { get; set; }
         public List<Request> Requests { get; } = new List<Request>();
         public event Action<Request> Received;
 
@@ -96,6 +97,10 @@ namespace AdServer
                 Requests.Add(r);
             }
             Received?.Invoke(r);
+            while (HoldReports && r.Path.EndsWith("/reportAd"))
+            {
+                await Task.Delay(100);
+            }
             byte[] data = null;
             if (r.Method == "POST")
             {

@@ -1,0 +1,106 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using AdServer;
+using Windows;
+using Windows.UI.Xaml.Controls;
+using Windows.UI.Xaml.Media;
+using Xunit;
+
+namespace DraleRel.Tests
+{
+    // J8 suspend and resume, J9 restart
+    [Collection("app")]
+    public class LifecycleTests
+    {
+        readonly App app;
+
+        public LifecycleTests(App app)
+        {
+            this.app = app;
+        }
+
+        [Fact]
+        public async Task SuspendEndsTheSessionAndPausesTheNetworkUntilResumeRestoresThePlayback()
+        {
+            var play = await app.Start();
+            var media = App.Find<MediaElement>("media");
+            await Host.Suspend();
+            await App.Until(() => app.Requests("/sessionEnd", play.Mark).Count == 1);
+            var sessionEnd = App.Body(app.Requests("/sessionEnd", play.Mark)[0]);
+            Assert.True(long.Parse(sessionEnd.GetProperty("end").GetString()) >= long.Parse(sessionEnd.GetProperty("start").GetString()));
+            int paused = app.Mark();
+            await Task.Delay(1200);
+            Assert.Empty(app.Requests("", paused));
+
+            await Host.Resume();
+            await App.Until(() => app.Requests("/tpat/play25", paused).Count == 1);
+            var restored = App.Find<MediaElement>("media");
+            Assert.NotSame(media, restored);
+            await App.Until(() => restored.CurrentState == MediaElementState.Playing);
+            Assert.True(restored.Position > TimeSpan.FromSeconds(1));
+            await Host.Notify(await App.EndCard(), "close");
+            await play.End;
+        }
+
+        static async Task<string> Example(App app, string folder, string option = "")
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
+            start.ArgumentList.Add(app.Server.ApiEndpoint);
+            start.ArgumentList.Add(option);
+            start.Environment["STANDIN_LOCAL_FOLDER"] = folder;
+            using (var process = Process.Start(start))
+            {
+                var output = process.StandardOutput.ReadToEndAsync();
+                await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
+                return await output;
+            }
+        }
+
+        // The example's requests from the mark on
+        Request[] Of(int mark, string path)
+        {
+            return app.Requests(path, mark).Where(r => r.Body.Contains("\"example-app\"") || r.Query.Contains("example-app")).ToArray();
+        }
+
+        int IndexOf(int mark, string path)
+        {
+            lock (app.Server.Requests)
+            {
+                return app.Server.Requests.FindIndex(mark, r => r.Path.EndsWith(path) && r.Body.Contains("\"example-app\""));
+            }
+        }
+
+        [Fact]
+        public async Task RestartSendsWhatWasLeftAndPlaysTheCachedAdAndCleanStartWipesIt()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "draleRel-example-" + Guid.NewGuid().ToString("N"));
+            int first = app.Mark();
+            app.Server.HoldReports = true;
+            try
+            {
+                Assert.Contains("OnAdEnd", await Example(app, folder));
+            }
+            finally
+            {
+                app.Server.HoldReports = false;
+            }
+            Assert.Single(Of(first, "/new"));
+            var held = App.Body(Of(first, "/reportAd").Single()).GetProperty("id").GetString();
+
+            int second = app.Mark();
+            Assert.Contains("OnAdEnd", await Example(app, folder));
+            Assert.Empty(Of(second, "/new"));
+            Assert.Contains(held, Of(second, "/reportAd").Select(r => App.Body(r).GetProperty("id").GetString()));
+            Assert.True(IndexOf(second, "/requestAd") > IndexOf(second, "/sessionStart"));
+
+            int third = app.Mark();
+            Assert.Contains("OnAdEnd", await Example(app, folder, "--clean-start"));
+            Assert.True(IndexOf(third, "/requestAd") < IndexOf(third, "/sessionStart"));
+            Assert.Single(Of(third, "/reportAd"));
+        }
+    }
+}
