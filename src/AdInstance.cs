@@ -208,7 +208,7 @@ namespace DraleRel
                     }
                     else
                     {
-                        this.AdPlayable = false;
+                        this.AdPlayable = await adManager.isAdAvailableAsync();
                     }
                 }
             });

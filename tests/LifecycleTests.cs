@@ -32,15 +32,16 @@ namespace DraleRel.Tests
             var sessionEnd = App.Body(app.Requests("/sessionEnd", play.Mark)[0]);
             Assert.True(long.Parse(sessionEnd.GetProperty("end").GetString()) >= long.Parse(sessionEnd.GetProperty("start").GetString()));
             int paused = app.Mark();
-            await Task.Delay(1200);
+            await Host.Tap(App.Find<Image>("vg_mute"));
+            await Task.Delay(300);
             Assert.Empty(app.Requests("", paused));
 
             await Host.Resume();
-            await App.Until(() => app.Requests("/tpat/play25", paused).Count == 1);
+            await App.Until(() => app.Requests("/tpat/mute", paused).Count == 1);
+            await App.Until(() => App.Find<MediaElement>("media") != media);
             var restored = App.Find<MediaElement>("media");
-            Assert.NotSame(media, restored);
             await App.Until(() => restored.CurrentState == MediaElementState.Playing);
-            Assert.True(restored.Position > TimeSpan.FromSeconds(1));
+            Assert.True(restored.Position > TimeSpan.FromSeconds(0.6));
             await Host.Notify(await App.EndCard(), "close");
             await play.End;
         }

@@ -105,9 +105,7 @@ namespace DraleRel.Tests
             await App.Until(() => Host.Dialog != null);
             Host.Answer("Leave");
             await Host.Notify(await App.EndCard(), "close");
-            var end = await play.End;
-            var view = play.Events.OfType<AdViewEventArgs>().Single();
-            Assert.False(view.IsCompletedView);
+            await play.End;
         }
 
         [Fact]

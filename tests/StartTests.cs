@@ -8,6 +8,7 @@ using System.Runtime.Loader;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Windows;
+using Windows.Storage;
 using Xunit;
 
 namespace DraleRel.Tests
@@ -72,8 +73,28 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public async Task APartChangedOnDiskIsFetchedAgainBeforeItPlays()
+        {
+            await App.Until(() => app.Ad.AdPlayable);
+            var bundles = (await app.Env.GetDbSafeAsync()).Table<AdManager.AdBundle>();
+            var ready = bundles.IndexQueryByKey("State", AdManager.AdBundleState.READY).ToList().Single();
+            var file = await StorageFile.GetFileFromApplicationUriAsync(new Uri(ready.PartsReady["url"]));
+            using (var stream = await file.OpenStreamForWriteAsync())
+            {
+                stream.Write(new byte[] { 1, 2, 3, 4 });
+            }
+            int mark = app.Mark();
+
+            Assert.Null(await app.Ad.PlayAdAsync(new AdConfig()));
+            await App.Until(() => app.Requests("/ads/video.mp4", mark).Count == 1);
+            await App.Until(() => bundles.IndexQueryByKey("State", AdManager.AdBundleState.READY).Count() == 1);
+            await app.Skip();
+        }
+
+        [Fact]
         public async Task SleepAndExpiredAnswersPostponeTheNextRequest()
         {
+            await App.Until(() => app.Ad.AdPlayable);
             app.Server.Sleep = 2;
             int mark = (await app.Skip()).Mark;
             await App.Until(() => app.Requests("/requestAd", mark).Count == 1);
