@@ -37,7 +37,7 @@ namespace DraleRel
             DraleRelConfig c = config == null ? new DraleRelConfig() : config;
              
             Uri endPointURI = c.ApiEndpoint == null || string.IsNullOrEmpty(c.ApiEndpoint.Scheme) || string.IsNullOrEmpty(c.ApiEndpoint.Host) ? 
-                new Uri("http://api.adnetwork.example/api/v3") : 
+                new Uri("https://api.adnetwork.example/api/v3") : 
                 c.ApiEndpoint;
 
             string endpoint = endPointURI.OriginalString;

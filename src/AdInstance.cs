@@ -136,8 +136,8 @@ namespace DraleRel
             {
                 Log.Info($"Library: {this.GetType().GetTypeInfo().Assembly.FullName}");
 
-                db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
                 try {
+                    db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
                     sessions = InstanceManager.Environemnt[ns].GetTableSafe<AdSession>();
                     if (InstanceManager.Environemnt[ns].IsFirstStart)
                     {
@@ -872,7 +872,7 @@ namespace DraleRel
             }
             if (sessionInfo != null)
             {
-                await SessionToAd[adid].ready.Task;
+                await sessionInfo.ready.Task;
                 Action updateSession = () =>
                 {
                     AdSession session = sessions.LoadByKey<string>(sessionInfo.Id);
@@ -1112,8 +1112,7 @@ namespace DraleRel
                 await Task.Delay(TimeSpan.FromMilliseconds(300));
                 db.Flush();
                 Log.Trace("Suspending complete");
-                if (deferal != null) deferal.Complete();
-            });
+            }).ContinueWith(t => deferal?.Complete());
         }
         void DraleRel_Resuming(object sender, EventArgs e)
         {
@@ -1153,7 +1152,7 @@ namespace DraleRel
                     {
                         try
                         {
-                            OnAdPlayableChanged(this, new AdPlayableEventArgs(adPlayable));
+                            OnAdPlayableChanged(this, new AdPlayableEventArgs(value));
                         }
                         catch (Exception e)
                         {

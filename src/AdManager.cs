@@ -33,7 +33,7 @@ namespace DraleRel
 
         string ns;
         //----------------------------
-        public AdManager(string ns, string endPoint = "http://api.adserver.example/api/v3")
+        public AdManager(string ns, string endPoint = "https://api.adserver.example/api/v3")
         {
             Log = InstanceManager.Environemnt[ns].GetLogger<AdManager>();
             netManager = InstanceManager.Environemnt[ns].NetworkManager;
@@ -46,9 +46,9 @@ namespace DraleRel
 
             Task.Run(async () =>
             {
-                db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
                 try
                 {
+                    db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
                     bundles = InstanceManager.Environemnt[ns].GetTableSafe<AdBundle>();
                     ready.SetResult(true);
 
@@ -540,6 +540,7 @@ namespace DraleRel
                             PingBundleExpiration();
                             pingBundle();
                         }
+                        else PingBundleExpiration();
                     }
                     catch (Exception x)
                     {

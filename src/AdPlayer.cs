@@ -32,7 +32,7 @@ namespace DraleRel
         static double[] prctKeys = { 0, 0.25, 0.5, 0.75, 1 };
         static double disabledOpacity = 0.5;
         TimeSpan _position;
-        double prevPlaybackPercent = 0;
+        double prevPlaybackPercent = -1;
         Boolean AdPlayFirstTime = false;
         Boolean ctaEnabled; // will cta button being visible 
         Boolean ctaDisplayOntouch; // will cta displayed on touch
@@ -300,6 +300,9 @@ namespace DraleRel
             }
             else
             {
+                // the animation lets go of its end value, so that a later local value (resetButtons) shows
+                animation.FillBehavior = FillBehavior.Stop;
+                target.Opacity = (double)animation.To;
                 Storyboard.SetTarget(animation, target);
                 var story = new Storyboard();
                 story.Children.Add(animation);

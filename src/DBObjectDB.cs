@@ -118,7 +118,7 @@ namespace DraleRel {
                     fileStream.Dispose();
                     fileStream = null;
                 }
-                _file = null;
+                disposed = true;
                 table.Clear();
 
 
@@ -133,6 +133,7 @@ namespace DraleRel {
         private void init() {
             try {
                 tableLock.EnterWriteLock();
+                disposed = false;
                 table.Clear();
                 if(fileStream!=null)
                     fileStream.Dispose();

@@ -85,13 +85,18 @@ namespace DraleRel
 
         public string NetworkOperator { get; private set; }
 
+        ConfigConnectionType? connectionType;
         public ConfigConnectionType ConnectionType {
             set
             {
-                ConnectionType = value;
+                connectionType = value;
             }
             get
             {
+                if (connectionType != null)
+                {
+                    return connectionType.Value;
+                }
                 ConnectionProfile profile = NetworkInformation.GetInternetConnectionProfile();
 
                 // if there is no internet connection

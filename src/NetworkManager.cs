@@ -38,10 +38,9 @@ namespace DraleRel
             Task.Run(async () =>
             {
                 // Initialize
-                db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
-
                 try
                 {
+                    db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
                     table = InstanceManager.Environemnt[ns].GetTableSafe<NetworkRequest>();
 
                     // Initialize
@@ -151,7 +150,7 @@ namespace DraleRel
                 if (request != null)
                 {
                     request.When = newWhen;
-                    table.SaveAsync(request);
+                    table.Save(request);
                 }
             });
 
@@ -261,7 +260,7 @@ namespace DraleRel
                                                 request.State = NetworkRequestState.NEW;
                                                 if (request.ProgressiveBackoffEnabled)
                                                 {
-                                                    TimeSpan backOff = TimeSpan.FromSeconds(request.RetryPeriod.TotalSeconds * Math.Pow(2.0, request.RetryPass - 1));
+                                                    TimeSpan backOff = TimeSpan.FromSeconds(Math.Min(request.RetryPeriod.TotalSeconds * Math.Pow(2.0, request.RetryPass - 1), request.MaxBackoffPeriod.TotalSeconds));
                                                     if (backOff > request.MaxBackoffPeriod) backOff = request.MaxBackoffPeriod;
 
                                                     request.When = DateTime.Now + backOff;
@@ -377,7 +376,7 @@ namespace DraleRel
                                 folder = await folder.CreateFolderAsync(ns, CreationCollisionOption.OpenIfExists);
 
                                 // Get destination file
-                                var file = await folder.GetFileAsync(ns + request.Id + System.IO.Path.GetExtension(request.Url));
+                                var file = await folder.GetFileAsync(ns + request.Id + System.IO.Path.GetExtension(new Uri(request.Url).AbsolutePath));
 
                                 // Delete
                                 await file.DeleteAsync();
@@ -422,6 +421,7 @@ namespace DraleRel
             if (!newExpire.HasValue)
             {
                 // Try to determine next earliest expiration
+                nextExpire = DateTime.MaxValue;
                 db.BulkRead(() =>
                 {
                     var reqs = table.IndexQuery<DateTime>("BestBefore").GreaterThan(now, true);
@@ -437,7 +437,6 @@ namespace DraleRel
                 if (period.TotalMilliseconds < 0.0) period = TimeSpan.FromMilliseconds(0.0); // Make sure we'll timeout in 50ms
                 Task.Delay(period).ContinueWith((task) => ping());
             }
-            else nextExpire = DateTime.MaxValue; // This additional delay demand can be ignored any way.
         }
 
         private async Task<NetworkResult> ExecuteRequest(NetworkRequest request)
@@ -488,7 +487,7 @@ namespace DraleRel
                     folder = await ApplicationData.Current.LocalFolder.CreateFolderAsync(ns, CreationCollisionOption.OpenIfExists);
 
                     // Get destination file
-                    file = await folder.CreateFileAsync(ns + request.Id + System.IO.Path.GetExtension(url), CreationCollisionOption.OpenIfExists);
+                    file = await folder.CreateFileAsync(ns + request.Id + System.IO.Path.GetExtension(new Uri(url).AbsolutePath), CreationCollisionOption.OpenIfExists);
 
                     BasicProperties bProp = await file.GetBasicPropertiesAsync();
                     if (bProp.Size > 0)
@@ -565,10 +564,12 @@ namespace DraleRel
                     }
                     else
                     {
-                        // Read response
+                        // Read response; a character split between two reads is kept by the decoder
+                        Decoder decoder = Encoding.UTF8.GetDecoder();
+                        char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
                         while ((read = await stream.ReadAsync(buf, 0, buf.Length)) != 0)
                         {
-                            netResult.Data += Encoding.UTF8.GetString(buf, 0, read);
+                            netResult.Data += new string(chars, 0, decoder.GetChars(buf, 0, read, chars, 0));
                             total += read;
                         }
                     }

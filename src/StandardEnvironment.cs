@@ -118,7 +118,7 @@ namespace DraleRel
 
         public event EventHandler<SuspendingEventArgs> Suspending;
         public event EventHandler<EventArgs> Resuming;
-        public string EndPoint { get; set; } = "http://api.adnetwork.example/api/v3";
+        public string EndPoint { get; set; } = "https://api.adnetwork.example/api/v3";
         public ISharedConfig Config{ get; set; } = new SharedConfig();
         public IDeviceInfo DeviceInfo{
             get {
@@ -174,6 +174,7 @@ namespace DraleRel
 				await dbReady.Task;
 				return db;
 			}
+			try
 			{
 				var folder = await ApplicationData.Current.LocalFolder.CreateFolderAsync(NameSpace, CreationCollisionOption.OpenIfExists);
 
@@ -226,6 +227,11 @@ namespace DraleRel
 				dbReady.SetResult(true);
 				return db;
             }
+			catch (Exception e)
+			{
+				dbReady.SetException(e);
+				throw;
+			}
 		}
 
 		public int RetryAttemptsNormal  { get; set; } = 3;
@@ -300,7 +306,7 @@ namespace DraleRel
 
 		public void Dispose()
 		{
-            db.Dispose();
+            db?.Dispose();
 		}
 
 		#endregion

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -46,18 +47,50 @@ namespace DraleRel.Tests
             await play.End;
         }
 
-        static async Task<string> Example(App app, string folder, string option = "")
+        static Process StartExample(App app, string folder, string option = "")
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
             start.ArgumentList.Add(app.Server.ApiEndpoint);
             start.ArgumentList.Add(option);
             start.Environment["STANDIN_LOCAL_FOLDER"] = folder;
-            using (var process = Process.Start(start))
+            return Process.Start(start);
+        }
+
+        static async Task<string> Example(App app, string folder, string option = "")
+        {
+            using (var process = StartExample(app, folder, option))
             {
                 var output = process.StandardOutput.ReadToEndAsync();
                 await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
                 return await output;
+            }
+        }
+
+        [Fact]
+        public async Task AStoreThatCannotOpenEndsTheStartupWithAFatalLineInsteadOfHanging()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "draleRel-example-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            // a file where the store's folder goes
+            File.WriteAllText(Path.Combine(folder, "DraleRel"), "");
+            using (var process = StartExample(app, folder))
+            {
+                try
+                {
+                    // each part that waits for the store ends its startup
+                    var awaited = new List<string> { "[Fatal] NetworkManager: NetworkManager startup", "[Fatal] AdManager: AdManager startup", "[Fatal] ZentezaAd: AdManager startup" };
+                    string line;
+                    while (awaited.Count > 0 && (line = await process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30))) != null)
+                    {
+                        awaited.RemoveAll(line.StartsWith);
+                    }
+                    Assert.Empty(awaited);
+                }
+                finally
+                {
+                    process.Kill();
+                }
             }
         }
 

@@ -89,6 +89,7 @@ namespace DraleRel.Tests
             var config = new AdConfig { Incentivized = true, IncentivizedDialogTitle = "Leave?", IncentivizedDialogBody = "No reward", IncentivizedDialogCloseButton = "Leave", IncentivizedDialogContinueButton = "Stay" };
             var play = await app.Start(config);
             var close = App.Find<Image>("vg_close");
+            Assert.True(await Host.PressBack());
             await App.Until(() => close.IsTapEnabled);
             Assert.True(App.Find<MediaElement>("media").Position >= TimeSpan.FromSeconds(1.9));
             await Host.Tap(close);
@@ -136,13 +137,13 @@ namespace DraleRel.Tests
             var privacy = App.Find<Grid>("privacyText");
             Assert.Equal(1, privacy.Opacity);
             await Host.Tap(privacy);
-            await App.Until(() => Host.Launched.Last().Host == "www.adnetwork.example");
+            await App.Until(() => Host.Launched.LastOrDefault()?.Host == "www.adnetwork.example");
             Assert.Equal(0, privacy.Opacity);
 
             await Host.Notify(await App.EndCard(), "download");
             var end = await play.End;
             Assert.True(end.CallToActionClicked);
-            foreach (var path in new[] { "/tpat/play25", "/tpat/play50", "/tpat/play75", "/tpat/play100", "/tpat/mute", "/tpat/unmute", "/tpat/postroll_view", "/tpat/postroll_click" })
+            foreach (var path in new[] { "/tpat/play0", "/tpat/play25", "/tpat/play50", "/tpat/play75", "/tpat/play100", "/tpat/mute", "/tpat/unmute", "/tpat/postroll_view", "/tpat/postroll_click" })
             {
                 await App.Until(() => app.Requests(path, play.Mark).Count == 1);
             }

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Net;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using Windows;
 using Windows.Storage;
@@ -109,6 +111,61 @@ namespace DraleRel.Tests
             Assert.False(app.Ad.AdPlayable);
             app.Server.Expired = false;
             await App.Until(() => app.Ad.AdPlayable);
+        }
+
+        [Fact]
+        public async Task QueuedRequestsExpireOnTimeWhenALaterOneComesSecond()
+        {
+            var expired = new ConcurrentQueue<string>();
+            EventHandler<NetworkResult> handler = (s, e) =>
+            {
+                if (e.Group == "expiry-test" && e.Result == NetworkResultStatus.ERROR)
+                {
+                    expired.Enqueue(e.Id);
+                }
+            };
+            var start = DateTime.Now;
+            var first = new NetworkRequest { Url = "loopback", Group = "expiry-test", When = start.AddDays(1), BestBefore = start.AddSeconds(1) };
+            var second = new NetworkRequest { Url = "loopback", Group = "expiry-test", When = start.AddDays(1), BestBefore = start.AddSeconds(2) };
+            app.Env.NetworkManager.RequestComplete += handler;
+            await app.Env.NetworkManager.AddRequestAsync(first);
+            await app.Env.NetworkManager.AddRequestAsync(second);
+            await App.Until(() => expired.Count == 2, 5);
+            app.Env.NetworkManager.RequestComplete -= handler;
+            Assert.Equal(new[] { first.Id, second.Id }, expired);
+        }
+
+        [Fact]
+        public async Task ATextAnswerIsDecodedWholeWhereItsReadsSplitACharacter()
+        {
+            var text = "{\"text\":\"" + string.Concat(Enumerable.Repeat("\U0001F600", 3000)) + "\"}";
+            int port = App.FreePort();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+                listener.Start();
+                _ = Task.Run(async () =>
+                {
+                    var context = await listener.GetContextAsync();
+                    var data = Encoding.UTF8.GetBytes(text);
+                    context.Response.ContentLength64 = data.Length;
+                    await context.Response.OutputStream.WriteAsync(data);
+                    context.Response.Close();
+                });
+                var answer = new TaskCompletionSource<NetworkResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+                EventHandler<NetworkResult> handler = (s, e) =>
+                {
+                    if (e.Group == "text-test")
+                    {
+                        answer.TrySetResult(e);
+                    }
+                };
+                app.Env.NetworkManager.RequestComplete += handler;
+                await app.Env.NetworkManager.AddRequestAsync(new NetworkRequest { Url = $"http://127.0.0.1:{port}/text", Group = "text-test" });
+                var result = await answer.Task.WaitAsync(TimeSpan.FromSeconds(20));
+                app.Env.NetworkManager.RequestComplete -= handler;
+                Assert.Equal(text, result.Data);
+            }
         }
 
         [Fact]

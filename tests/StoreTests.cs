@@ -46,6 +46,8 @@ namespace DraleRel.Tests
             Assert.True(table.GetInfo().DataSize < before);
             Assert.Equal(200, table.LoadByKey("a").Data["body"].Length);
             db.Dispose();
+            Assert.Equal("http://host/a", table.LoadByKey("a").Url);
+            db.Dispose();
 
             var reopened = Open("save").Table<NetworkRequest>();
             Assert.Equal(1, reopened.Count());

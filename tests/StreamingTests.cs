@@ -62,7 +62,7 @@ namespace DraleRel.Tests
         }
 
         [Fact]
-        public async Task ConfigWithoutOptInSendsNoStreamingRequest()
+        public async Task NoStreamingRequestWithoutOptInOrOffWifi()
         {
             app.Server.OptIn = false;
             try
@@ -76,6 +76,18 @@ namespace DraleRel.Tests
                 app.Server.OptIn = true;
             }
             await App.Until(() => app.Env.Config.EnableStreaming);
+
+            // the config streams on wifi alone
+            app.Env.DeviceInfo.ConnectionType = ConfigConnectionType.OTHER;
+            try
+            {
+                var play = await app.Skip();
+                Assert.Empty(app.Requests("/requestStreamingAd", play.Mark));
+            }
+            finally
+            {
+                app.Env.DeviceInfo.ConnectionType = ConfigConnectionType.WIFI;
+            }
         }
     }
 }

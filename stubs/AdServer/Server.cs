@@ -117,7 +117,7 @@ namespace AdServer
                         campaign = "campaign-1",
                         app_id = AppId(r.Body),
                         url = root + "/ads/video.mp4",
-                        postBundle = root + "/ads/endcard.zip",
+                        postBundle = root + "/ads/endcard.zip?v=1",
                         expiry = Expiry(Expired),
                         showClose = 1,
                         showCloseIncentivized = 2,
@@ -127,7 +127,7 @@ namespace AdServer
                         delay = 0,
                         tpat = new
                         {
-                            play_percentage = new[] { 25, 50, 75, 100 }.Select(c => new { checkpoint = c / 100.0, urls = new[] { $"{root}/tpat/play{c}?t=%timestamp%" } }),
+                            play_percentage = new[] { 0, 25, 50, 75, 100 }.Select(c => new { checkpoint = c / 100.0, urls = new[] { $"{root}/tpat/play{c}?t=%timestamp%" } }),
                             mute = new[] { root + "/tpat/mute?t=%timestamp%" },
                             unmute = new[] { root + "/tpat/unmute?t=%timestamp%" },
                             postroll_view = new[] { root + "/tpat/postroll_view" },

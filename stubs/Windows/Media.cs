@@ -81,6 +81,14 @@ namespace Windows.UI.Xaml.Media.Animation
         }
 
         public Duration Duration { get; set; }
+        // Begin sets the end value at once and holds none, so this changes nothing here
+        public FillBehavior FillBehavior { get; set; }
+    }
+
+    public enum FillBehavior
+    {
+        HoldEnd = 0,
+        Stop = 1
     }
 
     public sealed class DoubleAnimation : Timeline
