@@ -99,15 +99,18 @@ namespace DraleRel.Tests
             await App.Until(() => app.Ad.AdPlayable);
             app.Server.Sleep = 2;
             int mark = (await app.Skip()).Mark;
-            await App.Until(() => app.Requests("/requestAd", mark).Count == 1);
+            await App.Until(() => app.Requests("/requestAd", mark).Count >= 1);
             var slept = DateTime.Now;
+            // the end of a play can ask twice at once (the seen ad and a stale one cleaned); both answers sleep
+            await Task.Delay(300);
             app.Server.Sleep = 0;
             app.Server.Expired = true;
+            mark = app.Mark();
             Assert.Null(await app.Ad.PlayAdAsync(new AdConfig()));
 
-            await App.Until(() => app.Requests("/requestAd", mark).Count == 2);
+            await App.Until(() => app.Requests("/requestAd", mark).Count == 1);
             Assert.True(DateTime.Now - slept > TimeSpan.FromSeconds(1.8));
-            await App.Until(() => app.Requests("/requestAd", mark).Count == 3);
+            await App.Until(() => app.Requests("/requestAd", mark).Count == 2);
             Assert.False(app.Ad.AdPlayable);
             app.Server.Expired = false;
             await App.Until(() => app.Ad.AdPlayable);
