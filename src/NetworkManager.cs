@@ -261,7 +261,6 @@ namespace DraleRel
                                                 if (request.ProgressiveBackoffEnabled)
                                                 {
                                                     TimeSpan backOff = TimeSpan.FromSeconds(Math.Min(request.RetryPeriod.TotalSeconds * Math.Pow(2.0, request.RetryPass - 1), request.MaxBackoffPeriod.TotalSeconds));
-                                                    if (backOff > request.MaxBackoffPeriod) backOff = request.MaxBackoffPeriod;
 
                                                     request.When = DateTime.Now + backOff;
                                                 }
