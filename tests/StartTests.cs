@@ -101,16 +101,19 @@ namespace DraleRel.Tests
             int mark = (await app.Skip()).Mark;
             await App.Until(() => app.Requests("/requestAd", mark).Count >= 1);
             var slept = DateTime.Now;
-            // the end of a play can ask twice at once (the seen ad and a stale one cleaned); both answers sleep
+            // the end of a play can ask twice at once (the seen ad and a stale one cleaned), and each answer then asks
+            // again: so each step lets the answers in and waits for a request from after them
             await Task.Delay(300);
             app.Server.Sleep = 0;
             app.Server.Expired = true;
             mark = app.Mark();
             Assert.Null(await app.Ad.PlayAdAsync(new AdConfig()));
 
-            await App.Until(() => app.Requests("/requestAd", mark).Count == 1);
+            await App.Until(() => app.Requests("/requestAd", mark).Count >= 1);
             Assert.True(DateTime.Now - slept > TimeSpan.FromSeconds(1.8));
-            await App.Until(() => app.Requests("/requestAd", mark).Count == 2);
+            await Task.Delay(300);
+            mark = app.Mark();
+            await App.Until(() => app.Requests("/requestAd", mark).Count >= 1);
             Assert.False(app.Ad.AdPlayable);
             app.Server.Expired = false;
             await App.Until(() => app.Ad.AdPlayable);
