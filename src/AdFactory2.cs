@@ -46,16 +46,16 @@ namespace DraleRel
             if (instance == null)
             {
                 InstanceManager.RegisterNameSpace("DraleRel", new StandardEnvironment());
-                InstanceManager.Environemnt["DraleRel"].EndPoint = endpoint;
-                InstanceManager.Environemnt["DraleRel"].DeviceId.PublisherId = appIdValue;
-                InstanceManager.Environemnt["DraleRel"].IsFatal = c.CleanStart;
+                InstanceManager.Environment["DraleRel"].EndPoint = endpoint;
+                InstanceManager.Environment["DraleRel"].DeviceId.PublisherId = appIdValue;
+                InstanceManager.Environment["DraleRel"].IsFatal = c.CleanStart;
                 if (c.PluginName != null && validPluginNames.Contains(c.PluginName))
                 {
-                    InstanceManager.Environemnt["DraleRel"].PluginName = string.Format("{0}/{1}", c.PluginName, c.PluginVersion);
+                    InstanceManager.Environment["DraleRel"].PluginName = string.Format("{0}/{1}", c.PluginName, c.PluginVersion);
                 }
                 instance = new ZentezaAd("DraleRel", c.Age, c.Gender);
             }
-            else if (!appIdValue.Equals(InstanceManager.Environemnt["DraleRel"].DeviceId.PublisherId) || !endpoint.Equals(InstanceManager.Environemnt["DraleRel"].EndPoint))
+            else if (!appIdValue.Equals(InstanceManager.Environment["DraleRel"].DeviceId.PublisherId) || !endpoint.Equals(InstanceManager.Environment["DraleRel"].EndPoint))
             {
                 throw new InvalidOperationException("DraleRel already initialized with different AppID and/or EndPoint.");
             }

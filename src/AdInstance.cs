@@ -64,14 +64,14 @@ namespace DraleRel
             {
                 lock (objectLock)
                 {                    
-                    InstanceManager.Environemnt[ns].Diagnostic.AddEventHandler(value);
+                    InstanceManager.Environment[ns].Diagnostic.AddEventHandler(value);
                 }
             }
             remove
             {
                 lock (objectLock)
                 {
-                    InstanceManager.Environemnt[ns].Diagnostic.RemoveEventHandler(value);
+                    InstanceManager.Environment[ns].Diagnostic.RemoveEventHandler(value);
                 }
             }
         }
@@ -116,7 +116,7 @@ namespace DraleRel
 
         object playLock = new object();
         internal ZentezaAd(string ns) {
-            Log = InstanceManager.Environemnt[ns].GetLogger<ZentezaAd>();
+            Log = InstanceManager.Environment[ns].GetLogger<ZentezaAd>();
             this.ns = ns;
             nsNewRequest = ns + "_sdk_new";
             nsConfig = ns + "_sdk_config";
@@ -125,26 +125,26 @@ namespace DraleRel
             nsReportAd = ns + "_sdk_report_ad";
             nsSessionStart = ns + "_sdk_session_start";
             nsSessionEnd = ns + "_sdk_session_end";
-            InstanceManager.Environemnt[ns].Resuming += DraleRel_Resuming;
-            InstanceManager.Environemnt[ns].Suspending += DraleRel_Suspending;
-            netManager = InstanceManager.Environemnt[ns].NetworkManager;                                                                                       
+            InstanceManager.Environment[ns].Resuming += DraleRel_Resuming;
+            InstanceManager.Environment[ns].Suspending += DraleRel_Suspending;
+            netManager = InstanceManager.Environment[ns].NetworkManager;                                                                                       
             netManager.RequestComplete += NetManager_RequestComplete;
-            adManager = InstanceManager.Environemnt[ns].AdManager;
+            adManager = InstanceManager.Environment[ns].AdManager;
             adManager.AdAvailability += AdManager_AdAvailability;
-            locationManager = InstanceManager.Environemnt[ns].LocationManager;
+            locationManager = InstanceManager.Environment[ns].LocationManager;
             Task.Run(async () =>
             {
                 Log.Info($"Library: {this.GetType().GetTypeInfo().Assembly.FullName}");
 
                 try {
-                    db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
-                    sessions = InstanceManager.Environemnt[ns].GetTableSafe<AdSession>();
-                    if (InstanceManager.Environemnt[ns].IsFirstStart)
+                    db = await InstanceManager.Environment[ns].GetDbSafeAsync();
+                    sessions = InstanceManager.Environment[ns].GetTableSafe<AdSession>();
+                    if (InstanceManager.Environment[ns].IsFirstStart)
                     {
-                        var reqnew = InstanceManager.Environemnt[ns].NetworkRequest;
-                        reqnew.Query.Merge(InstanceManager.Environemnt[ns].DeviceId.AsQuery());
+                        var reqnew = InstanceManager.Environment[ns].NetworkRequest;
+                        reqnew.Query.Merge(InstanceManager.Environment[ns].DeviceId.AsQuery());
                         reqnew.Method = NetworkRequestMethod.POSTJSON;
-                        reqnew.Url = InstanceManager.Environemnt[ns].EndPoint + "/new";
+                        reqnew.Url = InstanceManager.Environment[ns].EndPoint + "/new";
                         reqnew.RetryCount = 5;
                         reqnew.Group = nsNewRequest;
                         reqnew.ExpectedContentType = NetworkResultContentType.JSON;
@@ -252,14 +252,14 @@ namespace DraleRel
                 {
                     config = new AdConfig();
                 }
-                var curOrienation = Windows.Graphics.Display.DisplayOrientations.None;
-                var origOrienation = Windows.Graphics.Display.DisplayOrientations.None;
+                var curOrientation = Windows.Graphics.Display.DisplayOrientations.None;
+                var origOrientation = Windows.Graphics.Display.DisplayOrientations.None;
                 IAdPlayer player = null;
 
                 Func<IAdPlayer> getPlayer = ()=>
                 {
-                    var newPlayer = InstanceManager.Environemnt[ns].AdPlayer;
-                    newPlayer.DisplayOrienation = config.Orientation;
+                    var newPlayer = InstanceManager.Environment[ns].AdPlayer;
+                    newPlayer.DisplayOrientation = config.Orientation;
                     newPlayer.Incentivized = config.Incentivized;
                     newPlayer.Muted = !config.SoundEnabled;
                     newPlayer.IncentivizedDialogTitle = config.IncentivizedDialogTitle;
@@ -281,18 +281,18 @@ namespace DraleRel
                     {
                         await StatusBar.GetForCurrentView().ShowAsync();
                     }
-                    DisplayInformation.AutoRotationPreferences = curOrienation;
-                    DisplayInformation.AutoRotationPreferences = origOrienation;
+                    DisplayInformation.AutoRotationPreferences = curOrientation;
+                    DisplayInformation.AutoRotationPreferences = origOrientation;
                     GC.Collect();
                     this.isPlaying = false;
                 };
 
-                AdManager am = InstanceManager.Environemnt[ns].AdManager;
+                AdManager am = InstanceManager.Environment[ns].AdManager;
                 AdManager.AdBundle adToPlay = await new Func<Task<AdManager.AdBundle>>(async () =>
                 {
                     TaskCompletionSource<AdManager.AdBundle> beginShowAd = new TaskCompletionSource<AdManager.AdBundle>();
                     TaskCompletionSource<bool> bufferingComplete = null;
-                    var streaminAdFailed = true;
+                    var streamingAdFailed = true;
                     AdManager.AdBundle cachedAd = null;
                     var session = new AdSession();
 
@@ -348,8 +348,8 @@ namespace DraleRel
 
                     await new Action(() =>
                     {
-                        curOrienation = DisplayInformation.GetForCurrentView().CurrentOrientation;
-                        origOrienation = DisplayInformation.AutoRotationPreferences;
+                        curOrientation = DisplayInformation.GetForCurrentView().CurrentOrientation;
+                        origOrientation = DisplayInformation.AutoRotationPreferences;
                         player = getPlayer();
                     }).ExecuteInUIThreadAsync();
 
@@ -357,7 +357,7 @@ namespace DraleRel
                     player.OnCTAClicked += OnCtaClicked;
                     player.OnVolumeChange += (s, args) =>
                     {
-                        InstanceManager.Environemnt[ns].DeviceInfo.Volume = player.Volume;
+                        InstanceManager.Environment[ns].DeviceInfo.Volume = player.Volume;
                     };
                     player.OnStateChanged += async (sender, arg) =>
                     {
@@ -411,17 +411,17 @@ namespace DraleRel
                         cachedAd = await am.GetBundleToPlayAsync();
                     }
 
-                    var sharedConfig = InstanceManager.Environemnt[ns].Config;
+                    var sharedConfig = InstanceManager.Environment[ns].Config;
 
                     if (sharedConfig.EnableStreaming && sharedConfig.StreamingBufferWait.TotalMilliseconds > 0 &&
                         sharedConfig.StreamingReplyWait.TotalMilliseconds > 0 &&
-                        (InstanceManager.Environemnt[ns].DeviceInfo.ConnectionType == ConfigConnectionType.WIFI ||
+                        (InstanceManager.Environment[ns].DeviceInfo.ConnectionType == ConfigConnectionType.WIFI ||
                             sharedConfig.StreamingConnection == ConfigConnectionType.OTHER)
                         )
                     {
-                        var req = InstanceManager.Environemnt[ns].NetworkRequest;
-                        req.Data.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
-                        req.Data.Merge(InstanceManager.Environemnt[ns].DeviceInfo.AsUrlPost());
+                        var req = InstanceManager.Environment[ns].NetworkRequest;
+                        req.Data.Merge(InstanceManager.Environment[ns].DeviceId.AsUrlPost());
+                        req.Data.Merge(InstanceManager.Environment[ns].DeviceInfo.AsUrlPost());
                         if (cachedAd != null)
                         {
                             var rjson = JsonValue.Parse(cachedAd.RequestAd).GetObject();
@@ -444,10 +444,10 @@ namespace DraleRel
                             }
                         }
                         req.Data.Add("incentivized", config.Incentivized.ToString());
-                        req.Url = InstanceManager.Environemnt[ns].EndPoint + "/requestStreamingAd";
+                        req.Url = InstanceManager.Environment[ns].EndPoint + "/requestStreamingAd";
                         req.Method = NetworkRequestMethod.POSTJSON;
                         req.RetryCount = 1;
-                        req.BestBefore = DateTime.Now + InstanceManager.Environemnt[ns].Config.StreamingReplyWait;
+                        req.BestBefore = DateTime.Now + InstanceManager.Environment[ns].Config.StreamingReplyWait;
                         req.Group = nsRequestStreamingAd;
                         req.Cid = Guid.NewGuid().ToString();
                         req.ExpectedContentType = NetworkResultContentType.JSON;
@@ -489,8 +489,8 @@ namespace DraleRel
                                         bufferingComplete = new TaskCompletionSource<bool>();
 
                                         await showBundle(bundle);
-                                        await Task.Run(() => { streaminAdFailed = (Task.WaitAny(new Task[] { bufferingComplete.Task, Task.Delay(InstanceManager.Environemnt[ns].Config.StreamingBufferWait) }) != 0); });
-                                        if (!streaminAdFailed && !player.IsAdBroken)
+                                        await Task.Run(() => { streamingAdFailed = (Task.WaitAny(new Task[] { bufferingComplete.Task, Task.Delay(InstanceManager.Environment[ns].Config.StreamingBufferWait) }) != 0); });
+                                        if (!streamingAdFailed && !player.IsAdBroken)
                                         {
                                             Log.Trace("Playing streaming ad");
                                             await beginPlayAd();
@@ -498,7 +498,7 @@ namespace DraleRel
                                         else
                                         {
                                             Log.Trace("Streaming playback start timeout, continue cached");
-                                            streaminAdFailed = true;
+                                            streamingAdFailed = true;
                                             bufferingComplete = null;
                                             await new Action(() => { player.AbortLoadAd(); }).ExecuteInUIThreadAsync();
                                         }
@@ -526,15 +526,15 @@ namespace DraleRel
                     }
                     else
                     {
-                        streaminAdFailed = true;
+                        streamingAdFailed = true;
                     }
 
-                    if (streaminAdFailed)
+                    if (streamingAdFailed)
                     {
                         if (cachedAd != null)
                         {
                             Log.Trace("Playing cached ad");
-                            streaminAdFailed = false;
+                            streamingAdFailed = false;
                             await showBundle(cachedAd);
                         }
                         else
@@ -576,9 +576,9 @@ namespace DraleRel
                     }
                     Task.Run(async () =>
                     {
-                        var req = InstanceManager.Environemnt[ns].NetworkRequest;
-                        req.Data.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
-                        req.Url = InstanceManager.Environemnt[ns].EndPoint + "/sessionStart";
+                        var req = InstanceManager.Environment[ns].NetworkRequest;
+                        req.Data.Merge(InstanceManager.Environment[ns].DeviceId.AsUrlPost());
+                        req.Url = InstanceManager.Environment[ns].EndPoint + "/sessionStart";
                         req.Method = NetworkRequestMethod.POSTJSON;
                         req.Group = nsSessionStart;
                         req.Data.Add("start", session.StartTime.ConvertToTimestamp().ToString());
@@ -629,7 +629,7 @@ namespace DraleRel
                     if (!player.IsStreaming)
                     {
                         await adManager.NotifyAdIsSeen(adid);
-                        adManager.FireAddAvailabilityChanges();
+                        adManager.FireAdAvailabilityChanges();
                     }
                 }
 
@@ -752,7 +752,7 @@ namespace DraleRel
                                 {
                                     await adManager.NotifyAdIsSeen(adseen);
                                 }
-                                adManager.FireAddAvailabilityChanges();
+                                adManager.FireAdAvailabilityChanges();
                             }
                         }
                         catch (Exception e1)
@@ -772,13 +772,13 @@ namespace DraleRel
         {
             try
             {                
-                var req = InstanceManager.Environemnt[ns].NetworkRequest;
-                req.Data.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
-                req.Data.Merge(InstanceManager.Environemnt[ns].DeviceInfo.AsUrlPost());
-                req.Url = InstanceManager.Environemnt[ns].EndPoint + "/reportAd";
+                var req = InstanceManager.Environment[ns].NetworkRequest;
+                req.Data.Merge(InstanceManager.Environment[ns].DeviceId.AsUrlPost());
+                req.Data.Merge(InstanceManager.Environment[ns].DeviceInfo.AsUrlPost());
+                req.Url = InstanceManager.Environment[ns].EndPoint + "/reportAd";
                 req.Method = NetworkRequestMethod.POSTJSON;
-                req.RetryCount = InstanceManager.Environemnt[ns].RetryAttemptCritical;
-                req.RetryPeriod = InstanceManager.Environemnt[ns].DelayForSoftError;
+                req.RetryCount = InstanceManager.Environment[ns].RetryAttemptCritical;
+                req.RetryPeriod = InstanceManager.Environment[ns].DelayForSoftError;
                 req.Group = nsReportAd;
 
                 if (session.PlaysStart.Count > session.PlaysDuration.Count)
@@ -918,11 +918,11 @@ namespace DraleRel
                         {
                             if (item.ValueType == JsonValueType.String)
                             {
-                                var r = InstanceManager.Environemnt[ns].NetworkRequest;
+                                var r = InstanceManager.Environment[ns].NetworkRequest;
                                 r.Url = item.GetString().Replace("%timestamp%", DateTime.Now.ToString("yyyyMMddHHmmssfff"));
                                 r.Group = nsTPAT;
-                                r.RetryCount = InstanceManager.Environemnt[ns].RetryAttemptCritical;
-                                r.RetryPeriod = InstanceManager.Environemnt[ns].DelayForSoftError;
+                                r.RetryCount = InstanceManager.Environment[ns].RetryAttemptCritical;
+                                r.RetryPeriod = InstanceManager.Environment[ns].DelayForSoftError;
                                 urls.Add(r);
                             }
                             else if (item.ValueType == JsonValueType.Object)
@@ -937,7 +937,7 @@ namespace DraleRel
                                         {
                                             urls.AddRange(item.GetObject().GetNamedArray("urls").Where(a => a.ValueType == JsonValueType.String).Select(a =>
                                             {
-                                                var r = InstanceManager.Environemnt[ns].NetworkRequest;
+                                                var r = InstanceManager.Environment[ns].NetworkRequest;
                                                 r.Url = a.GetString().Replace("%timestamp%", DateTime.Now.ToString("yyyyMMddHHmmssfff"));
                                                 r.Group = nsTPAT;
                                                 r.RetryCount = 5;
@@ -979,7 +979,7 @@ namespace DraleRel
             {
                 if (e.Result == NetworkResultStatus.DONE)
                 {
-                    InstanceManager.Environemnt[ns].IsFirstStart = false;
+                    InstanceManager.Environment[ns].IsFirstStart = false;
                 }
 
             }
@@ -1003,7 +1003,7 @@ namespace DraleRel
                     Log.Warn("Can't fetch config after all attempts");
                 }
 
-                RequestConfig(InstanceManager.Environemnt[ns].Config.ConfigUpdateDelay, previous);
+                RequestConfig(InstanceManager.Environment[ns].Config.ConfigUpdateDelay, previous);
             }
         }
 
@@ -1040,19 +1040,19 @@ namespace DraleRel
                 Log.Warn("Config UpdateDelay value is greater than 24h. Replaced to 24h");
                 newconfig.ConfigUpdateDelay = TimeSpan.FromHours(24);
             }
-            InstanceManager.Environemnt[ns].Config = newconfig;
+            InstanceManager.Environment[ns].Config = newconfig;
         }
 
         void RequestConfig(TimeSpan delay, string previous = null)
         {   
             Task.Run(async () =>
             {
-                NetworkRequest req = InstanceManager.Environemnt[ns].NetworkRequest;
-                req.Data.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
-                req.Url = InstanceManager.Environemnt[ns].EndPoint + "/config";
+                NetworkRequest req = InstanceManager.Environment[ns].NetworkRequest;
+                req.Data.Merge(InstanceManager.Environment[ns].DeviceId.AsUrlPost());
+                req.Url = InstanceManager.Environment[ns].EndPoint + "/config";
                 req.Method = NetworkRequestMethod.POSTJSON;
-                req.RetryCount = InstanceManager.Environemnt[ns].RetryAttemptsNormal;
-                req.RetryPeriod = InstanceManager.Environemnt[ns].DelayForSoftError;
+                req.RetryCount = InstanceManager.Environment[ns].RetryAttemptsNormal;
+                req.RetryPeriod = InstanceManager.Environment[ns].DelayForSoftError;
                 req.Group = nsConfig;
                 req.ExpectedContentType = NetworkResultContentType.JSON;
                 if (previous != null)
@@ -1067,11 +1067,11 @@ namespace DraleRel
         void DraleRel_Suspending(object sender, SuspendingEventArgs e)
         {
             Suspending = true;
-            Windows.ApplicationModel.SuspendingDeferral deferal = null;
+            Windows.ApplicationModel.SuspendingDeferral deferral = null;
             if (e != null)
             {
                 Log.Trace($"Suspending sdk with deadline {e.SuspendingOperation.Deadline.ToString()} ({(e.SuspendingOperation.Deadline - DateTime.Now).TotalSeconds}s)");
-                deferal = e.SuspendingOperation.GetDeferral();
+                deferral = e.SuspendingOperation.GetDeferral();
             }
             Task.Run(async () =>
             {
@@ -1084,9 +1084,9 @@ namespace DraleRel
                 {
                     try
                     {
-                        NetworkRequest req = InstanceManager.Environemnt[ns].NetworkRequest;
-                        req.Data.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
-                        req.Url = InstanceManager.Environemnt[ns].EndPoint + "/sessionEnd";
+                        NetworkRequest req = InstanceManager.Environment[ns].NetworkRequest;
+                        req.Data.Merge(InstanceManager.Environment[ns].DeviceId.AsUrlPost());
+                        req.Url = InstanceManager.Environment[ns].EndPoint + "/sessionEnd";
                         req.Method = NetworkRequestMethod.POSTJSON;
                         req.Group = nsSessionEnd;
                         req.Data.Add("start", session.StartTime.ConvertToTimestamp().ToString());
@@ -1108,16 +1108,16 @@ namespace DraleRel
                 }
                 await Task.Delay(TimeSpan.FromMilliseconds(300));
 
-                if (Suspending) InstanceManager.Environemnt[ns].NetworkManager.Pause();
+                if (Suspending) InstanceManager.Environment[ns].NetworkManager.Pause();
                 await Task.Delay(TimeSpan.FromMilliseconds(300));
                 db.Flush();
                 Log.Trace("Suspending complete");
-            }).ContinueWith(t => deferal?.Complete());
+            }).ContinueWith(t => deferral?.Complete());
         }
         void DraleRel_Resuming(object sender, EventArgs e)
         {
             Suspending = false;
-            InstanceManager.Environemnt[ns].NetworkManager.Resume();
+            InstanceManager.Environment[ns].NetworkManager.Resume();
             Log.Trace("Resuming sdk ...");
         }
 

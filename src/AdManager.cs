@@ -35,8 +35,8 @@ namespace DraleRel
         //----------------------------
         public AdManager(string ns, string endPoint = "https://api.adserver.example/api/v3")
         {
-            Log = InstanceManager.Environemnt[ns].GetLogger<AdManager>();
-            netManager = InstanceManager.Environemnt[ns].NetworkManager;
+            Log = InstanceManager.Environment[ns].GetLogger<AdManager>();
+            netManager = InstanceManager.Environment[ns].NetworkManager;
             netManager.RequestComplete += NetManager_RequestComplete;
             EndPoint = endPoint;
             this.ns = ns;
@@ -48,8 +48,8 @@ namespace DraleRel
             {
                 try
                 {
-                    db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
-                    bundles = InstanceManager.Environemnt[ns].GetTableSafe<AdBundle>();
+                    db = await InstanceManager.Environment[ns].GetDbSafeAsync();
+                    bundles = InstanceManager.Environment[ns].GetTableSafe<AdBundle>();
                     ready.SetResult(true);
 
                     pingBundle();
@@ -278,7 +278,7 @@ namespace DraleRel
             }
         }
         //=====================
-        public void FireAddAvailabilityChanges()
+        public void FireAdAvailabilityChanges()
         {
             try
             {
@@ -329,15 +329,15 @@ namespace DraleRel
                         var activeRequests = await netManager.FindActiveRequestsByCidsAsync(nsRequestAd);
                         if (activeRequests.Count == 0)
                         {
-                            NetworkRequest n = InstanceManager.Environemnt[ns].NetworkRequest;
-                            n.Data.Merge(InstanceManager.Environemnt[ns].DeviceInfo.AsUrlPost());
-                            n.Data.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
+                            NetworkRequest n = InstanceManager.Environment[ns].NetworkRequest;
+                            n.Data.Merge(InstanceManager.Environment[ns].DeviceInfo.AsUrlPost());
+                            n.Data.Merge(InstanceManager.Environment[ns].DeviceId.AsUrlPost());
 
                             n.Url = EndPoint + "/requestAd";
                             n.Method = NetworkRequestMethod.POSTJSON;
-                            n.RetryCount = InstanceManager.Environemnt[ns].RetryAttemptsImportant;
-                            n.RetryPeriod = InstanceManager.Environemnt[ns].DelayForBackoff;
-                            n.MaxBackoffPeriod = InstanceManager.Environemnt[ns].DelayForHardError;
+                            n.RetryCount = InstanceManager.Environment[ns].RetryAttemptsImportant;
+                            n.RetryPeriod = InstanceManager.Environment[ns].DelayForBackoff;
+                            n.MaxBackoffPeriod = InstanceManager.Environment[ns].DelayForHardError;
                             n.ProgressiveBackoffEnabled = true;
                             n.Group = nsRequestAd;
                             n.ExpectedContentType = NetworkResultContentType.JSON;
@@ -390,14 +390,14 @@ namespace DraleRel
 
                             Log.Trace("Scheduling download of {0} ({1})", url, m.PartsUrls[url]);
 
-                            var r = InstanceManager.Environemnt[ns].NetworkRequest;
+                            var r = InstanceManager.Environment[ns].NetworkRequest;
                             r.Url = m.PartsUrls[url];
                             r.AsFile = true;
                             r.Group = nsAdPart;
                             r.Cid = m.Id;
                             r.Cid2 = url;
-                            r.RetryCount = InstanceManager.Environemnt[ns].RetryAttemptsNormal;
-                            r.RetryPeriod = InstanceManager.Environemnt[ns].DelayForSoftError;
+                            r.RetryCount = InstanceManager.Environment[ns].RetryAttemptsNormal;
+                            r.RetryPeriod = InstanceManager.Environment[ns].DelayForSoftError;
 
                             await netManager.AddRequestAsync(r);
                         }
@@ -513,7 +513,7 @@ namespace DraleRel
                 Log.Fatal("Can't mark corrupted bundle", x);
             }
 
-            FireAddAvailabilityChanges();
+            FireAdAvailabilityChanges();
             pingBundleParts();
         }
 
@@ -536,7 +536,7 @@ namespace DraleRel
                         if (dust.Count > 0)
                         {
                             await CleanBundles(dust);
-                            FireAddAvailabilityChanges();
+                            FireAdAvailabilityChanges();
                             PingBundleExpiration();
                             pingBundle();
                         }
@@ -555,7 +555,7 @@ namespace DraleRel
                         if (e.Result == NetworkResultStatus.ERROR)
                         {
                             Log.Warn("Got error for requestAd - {0} ", e.Data);
-                            pingBundle(InstanceManager.Environemnt[ns].DelayForHardError);
+                            pingBundle(InstanceManager.Environment[ns].DelayForHardError);
                         }
                         else
                         {
@@ -594,7 +594,7 @@ namespace DraleRel
                                 {
                                     Log.Warn("Received expired ad. Ignore it");
                                     ad = null;
-                                    pingBundle(InstanceManager.Environemnt[ns].DelayForSoftError);
+                                    pingBundle(InstanceManager.Environment[ns].DelayForSoftError);
                                 }
                                 else
                                 {
@@ -679,7 +679,7 @@ namespace DraleRel
                                     }
                                     else
                                     {
-                                        FireAddAvailabilityChanges();
+                                        FireAdAvailabilityChanges();
                                         pingBundle();
                                     }
                                     PingBundleExpiration(ad.BestBefore);
@@ -690,7 +690,7 @@ namespace DraleRel
                     catch (Exception x)
                     {
                         Log.Error("RequestComplete {0}", e.Group, x);
-                        pingBundle(InstanceManager.Environemnt[ns].DelayForHardError);
+                        pingBundle(InstanceManager.Environment[ns].DelayForHardError);
                     }
                 }
 
@@ -736,7 +736,7 @@ namespace DraleRel
                                 await ((NetworkManager)sender).RetainFileAsync(e.Id);
 
                                 if (ad.PartsReady.Count == ad.PartsUrls.Count)
-                                    FireAddAvailabilityChanges();
+                                    FireAdAvailabilityChanges();
 
                                 pingStaleBundles();
                             }

@@ -317,9 +317,9 @@ namespace DraleRel
         public TimeSpan VideoLength { get; private set; } = TimeSpan.FromMilliseconds(0);
 
         /// <summary>
-        /// orienation for the display
+        /// orientation for the display
         /// </summary>
-        public DisplayOrientations DisplayOrienation {
+        public DisplayOrientations DisplayOrientation {
             get { return orientation;  }
             set {
                 orientation = value;
@@ -490,7 +490,7 @@ namespace DraleRel
 
         public AdPlayer(string ns) // xaml object wasn't there
         {
-            Log = InstanceManager.Environemnt[ns].GetLogger<AdPlayer>();
+            Log = InstanceManager.Environment[ns].GetLogger<AdPlayer>();
             Log.Trace("Starting ad player");
 
             // Construct the page which will be used by others to integrate AdPlayer into other applications
@@ -520,7 +520,7 @@ namespace DraleRel
             this.ns = ns;
            
             nsCTA = ns + "_sdk_cta";
-            netManager = InstanceManager.Environemnt[ns].NetworkManager;
+            netManager = InstanceManager.Environment[ns].NetworkManager;
             netManager.RequestComplete += NetManager_RequestComplete;
 
             // Listen to the hardware back key
@@ -530,7 +530,7 @@ namespace DraleRel
             }
 
             webView.SizeChanged += WebView_SizeChanged;
-            InstanceManager.Environemnt[ns].Resuming += AdPlayer_Resuming;
+            InstanceManager.Environment[ns].Resuming += AdPlayer_Resuming;
         }
 
         private void UpdatePositionTimer_Tick(object sender, object e)
@@ -1056,7 +1056,7 @@ namespace DraleRel
                         if (ctaURL.Scheme == "http" || ctaURL.Scheme == "https") {
                             Task.Run(async () =>
                             {
-                                var request = InstanceManager.Environemnt[ns].NetworkRequest;
+                                var request = InstanceManager.Environment[ns].NetworkRequest;
                                 request.Url = ctaURL.ToString();
                                 request.RetryCount = 5;
                                 request.Group = nsCTA;
@@ -1315,7 +1315,7 @@ namespace DraleRel
             updatePositionTimer.Stop();
             media.Stop();
             netManager.RequestComplete -= NetManager_RequestComplete;
-            InstanceManager.Environemnt[ns].Resuming -= AdPlayer_Resuming;
+            InstanceManager.Environment[ns].Resuming -= AdPlayer_Resuming;
             Windows.Phone.UI.Input.HardwareButtons.BackPressed -= HardwareButtons_BackPressed;
             Disposed = true;
         }

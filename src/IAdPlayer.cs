@@ -81,7 +81,7 @@ namespace DraleRel
             set;
         }
 
-        DisplayOrientations DisplayOrienation
+        DisplayOrientations DisplayOrientation
         {
             get;
             set;

@@ -35,7 +35,7 @@ namespace DraleRel {
     class IndexQuery<T,I1> where T:DBEntity {
         TypedDbTable<T> _table;
         string index;
-        List<object> machingKeys;
+        List<object> matchingKeys;
         bool updateQuery = true;
         public int take = -1;
         IndexComparer comparer;
@@ -64,10 +64,10 @@ namespace DraleRel {
                     }
                 }
                 if(take>-1) {
-                    machingKeys = resList.OrderBy(v => v,comparer).Take(take).Select(v => v.Key).ToList();
+                    matchingKeys = resList.OrderBy(v => v,comparer).Take(take).Select(v => v.Key).ToList();
                 }
                 else {
-                    machingKeys = resList.OrderBy(v => v,comparer).Select(v => v.Key).ToList();
+                    matchingKeys = resList.OrderBy(v => v,comparer).Select(v => v.Key).ToList();
                 }
             }
             finally {
@@ -89,7 +89,7 @@ namespace DraleRel {
         }
         public int Count() {
             execute();
-            return machingKeys.Count;
+            return matchingKeys.Count;
         }
         public Task<int> CountAsync() {
             return Task.Run(() => {
@@ -98,12 +98,12 @@ namespace DraleRel {
         }
         public List<K> ToIdList<K>() {
             execute();
-            return machingKeys.Select(v => (K)v).ToList();
+            return matchingKeys.Select(v => (K)v).ToList();
         }
         public IndexQuery<T,I1> Take(int count) {
             take = count;
             if(!updateQuery) {
-                machingKeys = machingKeys.Take(take).ToList();
+                matchingKeys = matchingKeys.Take(take).ToList();
             }
             else {
                 updateQuery = true;
@@ -124,7 +124,7 @@ namespace DraleRel {
         }
         public List<T> ToList() {
             execute();
-            return machingKeys.Select(v => _table.LoadByKey(v)).ToList();
+            return matchingKeys.Select(v => _table.LoadByKey(v)).ToList();
         }
         public Task<List<T>> ToListAsync() {
             return Task.Run(()=> {

@@ -5,33 +5,33 @@ namespace DraleRel
 {
 	class InstanceManager
 	{
-		static public Dictionary<string, IEnvironment> Environemnt = new Dictionary<string, IEnvironment>();
+		static public Dictionary<string, IEnvironment> Environment = new Dictionary<string, IEnvironment>();
 
 		public IEnvironment GetValue(string ns)
 		{
-			if (Environemnt.ContainsKey(ns))
-				return Environemnt[ns];
-			if (Environemnt.ContainsKey("default"))
-				return Environemnt["default"];
+			if (Environment.ContainsKey(ns))
+				return Environment[ns];
+			if (Environment.ContainsKey("default"))
+				return Environment["default"];
 			throw new ArgumentOutOfRangeException();
 		}
 
 		public static void RegisterNameSpace(string ns, IEnvironment factory)
 		{
-			if (Environemnt.ContainsKey(ns))
+			if (Environment.ContainsKey(ns))
 				throw new InvalidOperationException("Cann't register same namespace twice");
 			factory.NameSpace = ns;
-			Environemnt[ns]= factory;
+			Environment[ns]= factory;
 		}
 
 	    public static void shutdownNameSpace(string ns)
 	    {
-	        if (!Environemnt.ContainsKey(ns))
+	        if (!Environment.ContainsKey(ns))
 	            throw new InvalidOperationException("Namespace is not registered");
 
 
-	        var value = Environemnt[ns];
-	        Environemnt.Remove(ns);
+	        var value = Environment[ns];
+	        Environment.Remove(ns);
 	        value.Dispose();
 	    }
 	}

@@ -14,7 +14,7 @@ namespace DraleRel
         public LocationManager(string ns)
         {
             this.ns = ns;
-            this.Log = InstanceManager.Environemnt[ns].GetLogger<LocationManager>();
+            this.Log = InstanceManager.Environment[ns].GetLogger<LocationManager>();
             Task.Run(()=>this.UpdateLocation());
         }
 
@@ -31,7 +31,7 @@ namespace DraleRel
                 var location = await locator.GetGeopositionAsync();                
                 
                 this.Location = location.Coordinate;
-                Task.Delay(InstanceManager.Environemnt[this.ns].LocationUpdateDelay).ContinueWith(task => this.UpdateLocation());
+                Task.Delay(InstanceManager.Environment[this.ns].LocationUpdateDelay).ContinueWith(task => this.UpdateLocation());
             }
             catch (Exception e)
             {

@@ -33,20 +33,20 @@ namespace DraleRel
 
         public NetworkManager(string ns)
         {
-            Log = InstanceManager.Environemnt[ns].GetLogger<NetworkManager>();
+            Log = InstanceManager.Environment[ns].GetLogger<NetworkManager>();
             this.ns = ns;
             Task.Run(async () =>
             {
                 // Initialize
                 try
                 {
-                    db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
-                    table = InstanceManager.Environemnt[ns].GetTableSafe<NetworkRequest>();
+                    db = await InstanceManager.Environment[ns].GetDbSafeAsync();
+                    table = InstanceManager.Environment[ns].GetTableSafe<NetworkRequest>();
 
                     // Initialize
                     db.BulkWrite(RecoverSentRequests);
                     AdjustNextClean();
-                    AdjustNextEpire(null, DateTime.Now);
+                    AdjustNextExpire(null, DateTime.Now);
 
                     // Start pinging network
                     ready.SetResult(true);
@@ -73,7 +73,7 @@ namespace DraleRel
             await table.SaveAsync(request);
 
             // Adjust next expire
-            AdjustNextEpire(request.BestBefore, DateTime.Now);
+            AdjustNextExpire(request.BestBefore, DateTime.Now);
 
             // Give a ping
             ping();
@@ -341,7 +341,7 @@ namespace DraleRel
                     });
 
             // Adjust requests steps
-            AdjustNextEpire(null, now);
+            AdjustNextExpire(null, now);
         }
 
         private async Task clean()
@@ -415,7 +415,7 @@ namespace DraleRel
             });
         }
 
-        private void AdjustNextEpire(DateTime? newExpire, DateTime now)
+        private void AdjustNextExpire(DateTime? newExpire, DateTime now)
         {
             if (!newExpire.HasValue)
             {
@@ -525,7 +525,7 @@ namespace DraleRel
                     httpReq.Method = HttpMethod.Post;
                 }
 
-                // Setup tiomeout as bestBefore time
+                // Setup timeout as bestBefore time
                 TimeSpan period = request.BestBefore - DateTime.Now;
                 if (period.TotalSeconds < 1.0) period = TimeSpan.FromSeconds(1.0);
                 if (period.TotalMinutes > 1.0) period = TimeSpan.FromMinutes(1.0);

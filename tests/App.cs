@@ -40,7 +40,7 @@ namespace DraleRel.Tests
             return new DraleRelConfig { ApiEndpoint = new Uri(endpoint), Age = 30, Gender = Gender.Female };
         }
 
-        internal IEnvironment Env => InstanceManager.Environemnt["DraleRel"];
+        internal IEnvironment Env => InstanceManager.Environment["DraleRel"];
 
         public static int FreePort()
         {
