@@ -453,7 +453,7 @@ namespace DraleRel
                         req.ExpectedContentType = NetworkResultContentType.JSON;
 
                         var streamingRequest = new TaskCompletionSource<NetworkResult>();
-                        EventHandler<NetworkResult> evnetworkResult = (source, response) =>
+                        EventHandler<NetworkResult> streamingResultHandler = (source, response) =>
                         {
                             if (response.Group == nsRequestStreamingAd && response.Cid == req.Cid)
                             {
@@ -465,7 +465,7 @@ namespace DraleRel
                         {
                             try
                             {
-                                netManager.RequestComplete += evnetworkResult;
+                                netManager.RequestComplete += streamingResultHandler;
                                 await netManager.AddRequestAsync(req);
                                 await streamingRequest.Task;
                                 NetworkResult ar = streamingRequest.Task.Result;
@@ -521,7 +521,7 @@ namespace DraleRel
                         }
                         finally
                         {
-                            netManager.RequestComplete -= evnetworkResult;
+                            netManager.RequestComplete -= streamingResultHandler;
                         }
                     }
                     else
@@ -545,16 +545,16 @@ namespace DraleRel
                         }
                     }
 
-                    var hasShowAd = await beginShowAd.Task;
-                    if (hasShowAd == null)
+                    var shownAd = await beginShowAd.Task;
+                    if (shownAd == null)
                     {
                         return null;
                     }
 
                     session.PlaysStart.Add(DateTime.Now);
                     session.AdDuration = player.VideoLength;
-                    session.AdData = hasShowAd.RequestAd;
-                    session.ReadyIn = hasShowAd.ReadyIn;
+                    session.AdData = shownAd.RequestAd;
+                    session.ReadyIn = shownAd.ReadyIn;
                     for (int i = 1; i <= 8; i++)
                     {
                         if (!string.IsNullOrEmpty(config.Extra[i - 1]))
@@ -572,7 +572,7 @@ namespace DraleRel
                     });
                     lock (SessionToAd)
                     {
-                        SessionToAd[hasShowAd.Id].ready.SetResult(true);
+                        SessionToAd[shownAd.Id].ready.SetResult(true);
                     }
                     Task.Run(async () =>
                     {
@@ -584,7 +584,7 @@ namespace DraleRel
                         req.Data.Add("start", session.StartTime.ConvertToTimestamp().ToString());
                         await netManager.AddRequestAsync(req);
                     });
-                    return hasShowAd;
+                    return shownAd;
                 })();
 
                 if (adToPlay != null)

@@ -190,11 +190,11 @@ namespace DraleRel
 
                 await db.BulkReadAsync(() =>
                 {
-                    int itoo_much_stale = bundles.Count() - MaxBundles + 1;
-                    Log.Trace("Has stale bundles? Answer = {0}", itoo_much_stale > 0);
-                    if (itoo_much_stale > 0)
+                    int excessBundles = bundles.Count() - MaxBundles + 1;
+                    Log.Trace("Has stale bundles? Answer = {0}", excessBundles > 0);
+                    if (excessBundles > 0)
                     {
-                        dust = bundles.IndexQuery<AdBundleState>("State").GreaterThan(AdBundleState.READY, false).Take(itoo_much_stale).ToList();
+                        dust = bundles.IndexQuery<AdBundleState>("State").GreaterThan(AdBundleState.READY, false).Take(excessBundles).ToList();
                     }
                 });
 

@@ -142,22 +142,22 @@ namespace DraleRel {
                 if(fileStream.Length>DBObjectHeader.Length) {
                     fileStream.Seek(0,SeekOrigin.Begin);
 
-                    DBObjectContainer objHeader = null;
+                    DBObjectContainer container = null;
                     do {
-                        objHeader = new DBObjectContainer(_writeAction,_readAction);
-                        objHeader.Header.Deserialize(fileStream,fileStream.Position);
-                        if(!objHeader.Header.Deleted) {
-                            objHeader.LoadObject();
+                        container = new DBObjectContainer(_writeAction,_readAction);
+                        container.Header.Deserialize(fileStream,fileStream.Position);
+                        if(!container.Header.Deleted) {
+                            container.LoadObject();
                             foreach(var index in indexes) {
-                                objHeader.Indexes.Add(index,((T)objHeader.Object).GetIndex(index));
+                                container.Indexes.Add(index,((T)container.Object).GetIndex(index));
                             }
 
-                            table.Add(((T)objHeader.Object).GetPrimaryKey(),objHeader);
-                            objHeader.Object = null;
+                            table.Add(((T)container.Object).GetPrimaryKey(),container);
+                            container.Object = null;
                         }
-                        fileStream.Seek(objHeader.Header.FileOffset+DBObjectHeader.Length+objHeader.Header.DataSize,SeekOrigin.Begin);
+                        fileStream.Seek(container.Header.FileOffset+DBObjectHeader.Length+container.Header.DataSize,SeekOrigin.Begin);
                     }
-                    while((objHeader.Header.FileOffset+DBObjectHeader.Length+objHeader.Header.DataSize)!=fileStream.Length);
+                    while((container.Header.FileOffset+DBObjectHeader.Length+container.Header.DataSize)!=fileStream.Length);
                 }
             }
 
@@ -205,7 +205,7 @@ namespace DraleRel {
             if(fileStream.Length>DBObjectHeader.Length) {
                 lock(fileStream) {
                     fileStream.Seek(0,SeekOrigin.Begin);
-                    var testData = new byte[fileStream.Length];
+                    var compactedData = new byte[fileStream.Length];
                     int index = 0;
                     DBObjectHeader objHeader;
                     do {
@@ -214,12 +214,12 @@ namespace DraleRel {
                         fileStream.Read(headerData,0,DBObjectHeader.Length);
                         objHeader.Deserialize(headerData,fileStream.Position-DBObjectHeader.Length);
                         if(!objHeader.Deleted) {
-                            System.Buffer.BlockCopy(headerData,0,testData,index,headerData.Length);
+                            System.Buffer.BlockCopy(headerData,0,compactedData,index,headerData.Length);
                             index += headerData.Length;
 
                             var objectData = new byte[objHeader.DataSize];
                             fileStream.Read(objectData,0,objHeader.DataSize);
-                            System.Buffer.BlockCopy(objectData,0,testData,index,objectData.Length);
+                            System.Buffer.BlockCopy(objectData,0,compactedData,index,objectData.Length);
                             index += objectData.Length;
                         }
                         fileStream.Seek(objHeader.FileOffset+DBObjectHeader.Length+objHeader.DataSize,SeekOrigin.Begin);
@@ -228,7 +228,7 @@ namespace DraleRel {
                     fileStream.SetLength(0);
                     fileStream.Flush();
                     fileStream.Seek(0,SeekOrigin.Begin);
-                    fileStream.Write(testData,0,index);
+                    fileStream.Write(compactedData,0,index);
                     fileStream.Flush();
                 }
                 init();
@@ -330,8 +330,8 @@ namespace DraleRel {
         }
 
         private T Deserialize(byte[] buffer) {
-            using(var db = new MemoryStream(buffer)) {
-                return (T)new DataContractSerializer(typeof(T)).ReadObject(db);
+            using(var stream = new MemoryStream(buffer)) {
+                return (T)new DataContractSerializer(typeof(T)).ReadObject(stream);
             }
         }
         private byte[] Serialize(T obj) {

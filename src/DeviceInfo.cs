@@ -28,9 +28,9 @@ namespace DraleRel
             {
                 Windows.Storage.ApplicationDataContainer localSettings = Windows.Storage.ApplicationData.Current.LocalSettings;
 
-                DisplayInformation DisplayInformation = Windows.Graphics.Display.DisplayInformation.GetForCurrentView();
+                DisplayInformation displayInformation = DisplayInformation.GetForCurrentView();
                 // http://msdn.microsoft.com/en-us/library/windows/apps/windows.graphics.display.displayinformation.rawdpix#remarks
-                double rawPixelsPerViewPixel = DisplayInformation.RawPixelsPerViewPixel;
+                double rawPixelsPerViewPixel = displayInformation.RawPixelsPerViewPixel;
                 ScreenWidth = Math.Round(Window.Current.Bounds.Width * rawPixelsPerViewPixel);
                 ScreenHeight = Math.Round(Window.Current.Bounds.Height * rawPixelsPerViewPixel);
 
