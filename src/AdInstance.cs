@@ -319,7 +319,7 @@ namespace DraleRel
                                 await StatusBar.GetForCurrentView().HideAsync();
                             }
 
-                            if (DraleRel.utils.MiscUtils.CurrentContent != player.Page)
+                            if (MiscUtils.CurrentContent != player.Page)
                             {
                                 var loaded = new TaskCompletionSource<bool>();
                                 if (player.Page != null)
@@ -334,8 +334,8 @@ namespace DraleRel
                                     loaded.SetResult(true);
                                 }
 
-                                prevView = DraleRel.utils.MiscUtils.CurrentContent;
-                                DraleRel.utils.MiscUtils.CurrentContent = player.Page;
+                                prevView = MiscUtils.CurrentContent;
+                                MiscUtils.CurrentContent = player.Page;
 
                                 await loaded.Task;
                             }
@@ -372,7 +372,7 @@ namespace DraleRel
                             {
                                 if (!player.endUnexpectedly)
                                 {
-                                    DraleRel.utils.MiscUtils.CurrentContent = prevView;
+                                    MiscUtils.CurrentContent = prevView;
                                 }
                                 else
                                 {

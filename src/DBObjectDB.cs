@@ -41,7 +41,7 @@ namespace DraleRel {
                     cont.Header.DataSize = objData.Length;
                     cont.Header.Hash = hashProvider.HashData(objData.AsBuffer()).ToArray();
                     lock(fileStream) {
-                        cont.Header.FileOffset = (int)fileStream.Length;
+                        cont.Header.FileOffset = fileStream.Length;
                         fileStream.Seek(cont.Header.FileOffset,SeekOrigin.Begin);
                         fileStream.Write(cont.Header.Serialize(),0,DBObjectHeader.Length);
                         fileStream.Write(objData,0,objData.Length);
@@ -77,7 +77,7 @@ namespace DraleRel {
                             cont.Header.DataSize = objData.Length;
                             cont.Header.Hash = hash;
                             lock(fileStream) {
-                                cont.Header.FileOffset = (int)fileStream.Length;
+                                cont.Header.FileOffset = fileStream.Length;
                                 fileStream.Seek(cont.Header.FileOffset,SeekOrigin.Begin);
                                 fileStream.Write(cont.Header.Serialize(),0,DBObjectHeader.Length);
                                 fileStream.Write(objData,0,objData.Length);
@@ -94,7 +94,7 @@ namespace DraleRel {
             _readAction =(cont) => {
                 if(cont.Header.FileOffset == -1)
                     return null;
-                var objOffset = (int)cont.Header.FileOffset+DBObjectHeader.Length;
+                var objOffset = cont.Header.FileOffset+DBObjectHeader.Length;
                 var fData = new byte[cont.Header.DataSize];
                 lock(fileStream) {
                     fileStream.Seek(objOffset,SeekOrigin.Begin);

@@ -43,11 +43,10 @@ namespace DraleRel
                     webView.LoadCompleted += (object s, Windows.UI.Xaml.Navigation.NavigationEventArgs arg) => { navigated.SetResult(true); } ;
 
                     await navigated.Task;
-                    var prop = Windows.Storage.ApplicationData.Current.LocalSettings.Values;
-                    prop["zenteza_user_agent"] = await webView.InvokeScriptAsync("eval", new string[] {"navigator.userAgent;" });
+                    localSettings.Values["zenteza_user_agent"] = await webView.InvokeScriptAsync("eval", new string[] {"navigator.userAgent;" });
                 }
 
-                UserAgent = (string)Windows.Storage.ApplicationData.Current.LocalSettings.Values["zenteza_user_agent"];
+                UserAgent = (string)localSettings.Values["zenteza_user_agent"];
 
                 done.SetResult(true);
             }).GetAwaiter().GetResult();

@@ -227,15 +227,14 @@ namespace DraleRel
                             // Execute requests
                             foreach (var req in reqs.Take(Math.Min(cnt, Concurrency - reqRunning)).ToList())
                             {
-                                var request2 = req;
-                                Log.Trace("=> {0}", request2.Url);
+                                Log.Trace("=> {0}", req.Url);
 
                                 // Mark request as in-process
-                                request2.State = NetworkRequestState.SENT;
-                                table.Save(request2);
+                                req.State = NetworkRequestState.SENT;
+                                table.Save(req);
 
                                 // Execute request
-                                ExecuteRequest(request2).ContinueWith(async t =>
+                                ExecuteRequest(req).ContinueWith(async t =>
                                 {
                                     if (t.IsFaulted)
                                     {
@@ -248,9 +247,9 @@ namespace DraleRel
 
                                     await db.BulkWriteAsync(() =>
                                     {
-                                        Log.Trace("<= {0}", request2.Url);
+                                        Log.Trace("<= {0}", req.Url);
 
-                                        var request = table.LoadByKey(request2.Id);
+                                        var request = table.LoadByKey(req.Id);
                                         if (request != null && request.State != NetworkRequestState.DONE)
                                         {
                                             request.RetryPass++;
