@@ -156,7 +156,7 @@ namespace DraleRel
                     if (activeconfigrequests.Count == 0)
                     {
                         Log.Trace("Using default config, requesting new");
-                        RequestConfig(TimeSpan.FromSeconds(0), null);
+                        RequestConfig(TimeSpan.Zero, null);
                     }
                     else
                     {
@@ -688,7 +688,7 @@ namespace DraleRel
                                             if (delayt.TotalMilliseconds < 0)
                                             {
                                                 Log.Warn("Sleep before next play is lower than 0. Replaced to 0s");
-                                                delayt = TimeSpan.FromSeconds(0);
+                                                delayt = TimeSpan.Zero;
                                             }
                                             else if (delayt.TotalHours > 24)
                                             {

@@ -143,7 +143,7 @@ namespace DraleRel
             [DataMember] public DateTime BestBefore { get; set; } = DateTime.Now;
             [DataMember] public string Campaign { get; set; } = null;
             [DataMember] public DateTime ReceivedAt { get; set; } = DateTime.Now;
-            [DataMember] public TimeSpan ReadyIn { get; set; } = TimeSpan.FromMilliseconds(0);
+            [DataMember] public TimeSpan ReadyIn { get; set; } = TimeSpan.Zero;
             [DataMember] public string RequestAd { get; set; }
 
             public object[] GetIndex(string name)
@@ -572,7 +572,7 @@ namespace DraleRel
                                 if (delayToNextCheck.TotalSeconds < 0)
                                 {
                                     Log.Warn("Sleep is lower than 0. Replaced to 0s");
-                                    delayToNextCheck = TimeSpan.FromSeconds(0);
+                                    delayToNextCheck = TimeSpan.Zero;
                                 }
                                 else if (delayToNextCheck.TotalHours > 24)
                                 {

@@ -314,7 +314,7 @@ namespace DraleRel
         /// <summary>
         /// Gets the total media playback time.
         /// </summary>
-        public TimeSpan VideoLength { get; private set; } = TimeSpan.FromMilliseconds(0);
+        public TimeSpan VideoLength { get; private set; } = TimeSpan.Zero;
 
         /// <summary>
         /// orientation for the display
@@ -901,7 +901,7 @@ namespace DraleRel
                     webView.Visibility = Visibility.Collapsed;
                     media.Visibility = Visibility.Visible;
                     Progress.Visibility = Visibility.Visible;
-                    VideoWatchedTime = TimeSpan.FromSeconds(0);
+                    VideoWatchedTime = TimeSpan.Zero;
                     Progress.Maximum = media.NaturalDuration.HasTimeSpan ? media.NaturalDuration.TimeSpan.TotalMilliseconds : 0.0;
                     Progress.Value = 0;
                     updatePositionTimer.Start();

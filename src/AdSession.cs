@@ -38,7 +38,7 @@ namespace DraleRel
         [DataMember]
         public DateTime DownloadClicked { get; set; } = DateTime.Now;
         [DataMember]
-        public TimeSpan ReadyIn { get; set; } = TimeSpan.FromMilliseconds(0);
+        public TimeSpan ReadyIn { get; set; } = TimeSpan.Zero;
         
         public object[] GetIndex(string name)
         {

@@ -432,7 +432,7 @@ namespace DraleRel
             {
                 nextExpire = newExpire.Value;
                 TimeSpan period = nextExpire - now + TimeSpan.FromMilliseconds(50.0);
-                if (period.TotalMilliseconds < 0.0) period = TimeSpan.FromMilliseconds(0.0); // Make sure we'll timeout in 50ms
+                if (period.TotalMilliseconds < 0.0) period = TimeSpan.Zero; // Make sure we'll timeout in 50ms
                 Task.Delay(period).ContinueWith((task) => ping());
             }
         }
