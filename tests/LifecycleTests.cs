@@ -12,7 +12,7 @@ using Xunit;
 
 namespace DraleRel.Tests
 {
-    // J8 suspend and resume, J9 restart
+    // suspend and resume, restart
     [Collection("app")]
     public class LifecycleTests
     {

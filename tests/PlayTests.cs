@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DraleRel.Tests
 {
-    // J3 play, J4 the ad screen, J5 tracking
+    // play, the ad screen, tracking
     [Collection("app")]
     public class PlayTests
     {

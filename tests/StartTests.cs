@@ -15,7 +15,7 @@ using Xunit;
 
 namespace DraleRel.Tests
 {
-    // J1 start, J2 ad availability, J7 diagnostics
+    // start, ad availability, diagnostics
     [Collection("app")]
     public class StartTests
     {

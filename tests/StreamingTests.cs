@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DraleRel.Tests
 {
-    // J6 streaming
+    // streaming
     [Collection("app")]
     public class StreamingTests
     {
