@@ -294,15 +294,11 @@ namespace DraleRel
 
            
 
-            if (!animated)
-            {
-                target.Opacity = (double)animation.To;
-            }
-            else
+            target.Opacity = (double)animation.To;
+            if (animated)
             {
                 // the animation lets go of its end value, so that a later local value (resetButtons) shows
                 animation.FillBehavior = FillBehavior.Stop;
-                target.Opacity = (double)animation.To;
                 Storyboard.SetTarget(animation, target);
                 var story = new Storyboard();
                 story.Children.Add(animation);
