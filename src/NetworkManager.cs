@@ -374,7 +374,7 @@ namespace DraleRel
                                 folder = await folder.CreateFolderAsync(ns, CreationCollisionOption.OpenIfExists);
 
                                 // Get destination file
-                                var file = await folder.GetFileAsync(ns + request.Id + System.IO.Path.GetExtension(new Uri(request.Url).AbsolutePath));
+                                var file = await folder.GetFileAsync(FileNameOf(request));
 
                                 // Delete
                                 await file.DeleteAsync();
@@ -485,7 +485,7 @@ namespace DraleRel
                     folder = await ApplicationData.Current.LocalFolder.CreateFolderAsync(ns, CreationCollisionOption.OpenIfExists);
 
                     // Get destination file
-                    file = await folder.CreateFileAsync(ns + request.Id + System.IO.Path.GetExtension(new Uri(url).AbsolutePath), CreationCollisionOption.OpenIfExists);
+                    file = await folder.CreateFileAsync(FileNameOf(request), CreationCollisionOption.OpenIfExists);
 
                     BasicProperties bProp = await file.GetBasicPropertiesAsync();
                     if (bProp.Size > 0)
@@ -606,6 +606,12 @@ namespace DraleRel
             }
 
             return netResult;
+        }
+
+        // The file that keeps a file request's answer: the request's id and the extension of its URL's path
+        private string FileNameOf(NetworkRequest request)
+        {
+            return ns + request.Id + System.IO.Path.GetExtension(new Uri(request.Url).AbsolutePath);
         }
 
         private void FireNetworkResult(NetworkResult netResult)
