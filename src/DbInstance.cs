@@ -13,6 +13,8 @@ namespace DraleRel
         List<Action> openers = new List<Action>();
         Dictionary<Type, DbTable> tables = new Dictionary<Type, DbTable>();
         ReaderWriterLockSlim bulkLock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
+        object writeOrder = new object();
+        Task lastWrite = Task.CompletedTask;
 
         public DbInstance(string name, StorageFolder folder)
         {
@@ -75,9 +77,13 @@ namespace DraleRel
             return Task.Run(() => BulkRead(action));
         }
 
+        // Writes run one after another, in the order in which they are handed over
         public Task BulkWriteAsync(Action action)
         {
-            return Task.Run(() => BulkWrite(action));
+            lock (writeOrder)
+            {
+                return lastWrite = lastWrite.ContinueWith(_ => BulkWrite(action), TaskScheduler.Default);
+            }
         }
 
         public void Flush()

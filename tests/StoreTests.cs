@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Windows.Storage;
 using Xunit;
 
@@ -85,6 +87,16 @@ namespace DraleRel.Tests
             Assert.Equal(new[] { "due" }, table.IndexQuery<NetworkRequestState, DateTime>("StateWhen").LessThan(NetworkRequestState.NEW, now, true).ToIdList<string>());
             Assert.Equal(new[] { "later" }, table.IndexQuery<NetworkRequestState, DateTime>("StateWhen").GreaterThan(NetworkRequestState.NEW, now, true).LessThan(NetworkRequestState.NEW, now.AddDays(365), true).Take(1).ToIdList<string>());
             Assert.Equal(new[] { "sent" }, table.IndexQuery<NetworkRequestState, DateTime>("StateWhen").Key(NetworkRequestState.SENT, now.AddSeconds(-5)).ToIdList<string>());
+        }
+
+        [Fact]
+        public async Task WritesHandedOverBackToBackRunInThatOrder()
+        {
+            var db = Open("order");
+            var order = new List<int>();
+            // handed over from a pool thread, as the player's state changes are
+            await Task.Run(() => Task.WhenAll(Enumerable.Range(0, 10).Select(i => db.BulkWriteAsync(() => order.Add(i))).ToList()));
+            Assert.Equal(Enumerable.Range(0, 10), order);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Windows;
@@ -29,6 +30,9 @@ namespace DraleRel.Tests
             {
                 var play = await app.Start();
                 await play.End;
+                var view = Assert.Single(play.Events.OfType<AdViewEventArgs>());
+                Assert.True(view.IsCompletedView);
+                Assert.True(view.WatchedDuration > TimeSpan.FromSeconds(2.4));
                 Assert.Single(app.Requests("/ads/stream.mp4", play.Mark));
                 await App.Until(() => app.Requests("/reportAd", play.Mark).Count == 1);
                 Assert.EndsWith("/ads/stream.mp4?id=" + play.Id, ReportedUrl(app, play));
